@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Security;
 using Brimerel.MIP.Platform.Domain;
 using Brimerel.MIP.Platform.SharedComponents;
+using Activity = Brimerel.MIP.Platform.Domain.Activity;
 
 namespace Brimerel.MIP.Platform.ApplicationServices
 {

@@ -14,7 +14,7 @@ using System.Xml.Serialization;
 using Brimerel.MIP.Platform.ApplicationServices.Resources;
 using Brimerel.MIP.Platform.Common;
 using Brimerel.MIP.Platform.Domain;
-using Brimerel.MIP.Platform.Domain.Security;
+using Brimerel.MIP.Platform.Security;
 
 namespace Brimerel.MIP.Platform.ApplicationServices
 {

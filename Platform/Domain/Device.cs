@@ -1,0 +1,323 @@
+using System;
+using System.Collections.Generic;
+
+namespace Brimerel.MIP.Platform.Domain
+{
+    /// <summary>
+    /// Detects the instruments plugged into the system (implemented by the instrument plug-ins).
+    /// </summary>
+    public interface IInstrumentPoller : IDisposable
+    {
+        event EventHandler<InstrumentInfoEventArgs> NewInstrument;
+
+        event EventHandler<InstrumentInfoEventArgs> LostInstrument;
+
+        bool Disposed { get; }
+
+        void Start();
+
+        void Stop();
+
+        void PollNow();
+
+        /// <summary>
+        /// The serial is not reported for the given milliseconds.
+        /// </summary>
+        void TemporaryIgnore(string serialNumber, int milliseconds);
+    }
+
+    /// <summary>
+    /// Creates the execution engine of an instrument (implemented by the instrument plug-ins).
+    /// </summary>
+    public interface IEngineCreator
+    {
+        IExecutionEngine Create(string product, string serialNumber, string commProtocol, bool generateCommunicationsLog);
+    }
+
+    /// <summary>
+    /// The instrument as its engine talks to it.
+    /// </summary>
+    public interface IActualInstrument
+    {
+        string SerialNumber { get; }
+
+        string CurrentFWVersion { get; }
+
+        string MinimumSupportedFWVersion { get; }
+
+        string GetErrorMessage(int errorCode, bool isWarning, bool isError, bool translate);
+    }
+
+    /// <summary>
+    /// Drives one instrument: connection, procedures and session runs (implemented by the instrument plug-ins).
+    /// </summary>
+    public interface IExecutionEngine : IDisposable
+    {
+        event EventHandler<ResponseEventArgs> NewResponse;
+
+        event EventHandler<HandshakeDoneEventArgs> HandshakeDone;
+
+        event EventHandler<SessionAbortedEventArgs> QuitFromInstrument;
+
+        event EventHandler<SessionAbortedEventArgs> AbortFromInstrument;
+
+        event EventHandler<CommunicationMessageEventArgs> CommunicationError;
+
+        event EventHandler<InstrumentProcedureEventArgs> InstrumentProcedure;
+
+        event EventHandler<SessionExecutedEventArgs> SessionExecuted;
+
+        event EventHandler<ExecutionErrorEventArgs> ExecutionError;
+
+        event EventHandler<UserActionEventArgs> UserAction;
+
+        event EventHandler<SessionAbortedEventArgs> SessionAborted;
+
+        event EventHandler<StepStartedEventArgs> StepStarted;
+
+        event EventHandler<StepEndedEventArgs> StepEnded;
+
+        event EventHandler<StepIterationChangedEventArgs> CurrentLoopIteration;
+
+        event EventHandler<RunLogEventArgs> RunLogEvent;
+
+        bool InitializeConnection();
+
+        bool IsConnected();
+
+        void Disconnect();
+
+        void CloseConnection();
+
+        void HandleConnectionLost();
+
+        bool HasSpecialShutdown();
+
+        void AppShutDown();
+
+        void WriteInstrumentLog(string message, Exception exception);
+
+        void SetGenerateCommunicationsLog(bool onOff);
+
+        Instrument GetInstrument();
+
+        IActualInstrument GetActualInstrument();
+
+        void PostHandshakeModelUpdate(Instrument instrument);
+
+        void InstrumentDomainModelUpdated(Instrument instrument);
+
+        bool ExecuteInstrumentProcedure(IInstrumentProcedure procedure);
+
+        void SendEak();
+
+        void ExecuteSession(Session session, bool leavePlate, decimal adjustLidHeight, bool leaveWithLidOpen, bool verification);
+
+        bool Executing();
+
+        bool TakingCommands();
+
+        void Abort(AbortType abortType, string reason);
+
+        void PauseExecution(bool pause);
+
+        bool HasPauseExecution();
+
+        void HandleUserAction(IUserActionPackage userActionPackage);
+
+        Guid GetCurrentStepId();
+    }
+
+    public interface IInstrumentProcedure
+    {
+        InstrumentAsyncProcedures Procedure { get; }
+    }
+
+    public interface IResponse
+    {
+        CommandType CommandType { get; }
+
+        bool IsOnlyInfo { get; }
+
+        bool HasData { get; }
+
+        double IncubatorTemperature { get; }
+
+        double CuvetteTemperature { get; }
+
+        double OxygenLevel { get; }
+
+        double CarbonDioxideLevel { get; }
+
+        IRunLogData RunLogData { get; }
+    }
+
+    public interface IRunLogData
+    {
+        DateTime Time { get; }
+
+        int Severity { get; }
+
+        MessageType Type { get; }
+
+        bool IsControlStep { get; }
+
+        Guid StepId { get; }
+
+        string Message { get; }
+    }
+
+    public enum AbortType
+    {
+        AbortNowNoActions,
+        AbortAfterStep
+    }
+
+    public enum CommandType
+    {
+        None,
+        ReadTemperatures,
+        ReadIOChannels,
+        Measure
+    }
+
+    public enum MessageType
+    {
+        Info,
+        StepNotification,
+        Error
+    }
+
+    public enum InstrumentCompatibility
+    {
+        NotSupported = 0,
+        Supported = 1,
+        FullyCompatible = Supported
+    }
+
+    public enum CommunicationMessageType
+    {
+        Error,
+        HandshakeFail,
+        StartupChecksFailed,
+        UnknownInstrument,
+        InstrumentProcedureError,
+        DebugModeConnect,
+        FirmwareUpdate
+    }
+
+    public enum InstrumentProcedureStatus
+    {
+        Starting,
+        Started,
+        Complete,
+        Aborted
+    }
+
+    public enum InstrumentAsyncProcedures
+    {
+        Abort,
+        Shake
+    }
+
+    public class HandshakeDoneEventArgs : EventArgs
+    {
+        public bool Success { get; set; }
+
+        public InstrumentCompatibility Compatibility { get; set; }
+
+        public bool StartupChecksOk { get; set; }
+
+        public List<string> CheckItems { get; set; }
+
+        public string ErrorMessage { get; set; }
+
+        public int ErrorCode { get; set; }
+    }
+
+    public class CommunicationMessageEventArgs : EventArgs
+    {
+        public string SerialNumber { get; set; }
+
+        public string Message { get; set; }
+
+        public CommunicationMessageType Type { get; set; }
+
+        public int Code { get; set; }
+
+        public int InstrumentErrorCode { get; set; }
+
+        public bool IsPopup { get; set; }
+
+        public List<string> StartupChecks { get; set; }
+    }
+
+    public class InstrumentInfoEventArgs : EventArgs
+    {
+        public InstrumentInfo Instrument { get; set; }
+
+        public int Info { get; set; }
+    }
+
+    public class InstrumentProcedureEventArgs : EventArgs
+    {
+        public InstrumentAsyncProcedures Procedure { get; set; }
+
+        public InstrumentProcedureStatus Status { get; set; }
+    }
+
+    public class FirmwareUpdateRequiredEventArgs : EventArgs
+    {
+        public string SerialNumber { get; set; }
+
+        public string CurrentFwVersion { get; set; }
+
+        public string MinimumRequiredFwVersion { get; set; }
+    }
+
+    public class ResponseEventArgs : EventArgs
+    {
+        public IResponse Response { get; set; }
+    }
+
+    public class RunLogEventArgs : EventArgs
+    {
+        public IRunLogData RunLogData { get; set; }
+    }
+
+    public class SessionAbortedEventArgs : EventArgs
+    {
+        public IResponse Reponse { get; set; }
+    }
+
+    public class SessionExecutedEventArgs : EventArgs
+    {
+        public Session Session { get; set; }
+    }
+
+    public class ExecutionErrorEventArgs : EventArgs
+    {
+        public string ErrorMessage { get; set; }
+    }
+
+    public class UserActionEventArgs : EventArgs
+    {
+    }
+
+    public class StepStartedEventArgs : EventArgs
+    {
+        public Guid StepId { get; set; }
+    }
+
+    public class StepEndedEventArgs : EventArgs
+    {
+        public Guid StepId { get; set; }
+    }
+
+    public class StepIterationChangedEventArgs : EventArgs
+    {
+        public Guid StepId { get; set; }
+
+        public int Iteration { get; set; }
+    }
+}

@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+
+namespace Brimerel.MIP.Platform.Domain
+{
+    /// <summary>
+    /// Base of the stored entities.
+    /// </summary>
+    public abstract class Entity
+    {
+        public Guid Id { get; set; }
+    }
+
+    /// <summary>
+    /// Marks an entity whose changes are tracked in the audit trail.
+    /// </summary>
+    public interface IExtendedEntity<T>
+    {
+    }
+
+    public class User : Entity, IExtendedEntity<User>
+    {
+        public string Name { get; set; }
+
+        public string Sid { get; set; }
+
+        public string DomainName { get; set; }
+
+        public string FullName { get; set; }
+
+        /// <summary>
+        /// The user's RSA public key (SubjectPublicKeyInfo, base64).
+        /// </summary>
+        public string PublicKey { get; set; }
+
+        /// <summary>
+        /// The user's RSA private key (PKCS#8, base64).
+        /// </summary>
+        public string PrivateKey { get; set; }
+    }
+
+    public class UserGroup : Entity, IExtendedEntity<UserGroup>
+    {
+        public string Name { get; set; }
+
+        /// <summary>
+        /// Sids of the members.
+        /// </summary>
+        public List<string> UserSids { get; set; } = new List<string>();
+
+        public List<Privilege> Privileges { get; set; } = new List<Privilege>();
+    }
+
+    public class Privilege : Entity
+    {
+        public Activity Activity { get; set; }
+    }
+
+    /// <summary>
+    /// User level settings.
+    /// </summary>
+    public class UserSettings
+    {
+        public Dictionary<string, string> Settings { get; set; } = new Dictionary<string, string>();
+    }
+
+    public class UserLoginInfo
+    {
+        public string Sid { get; set; }
+    }
+
+    public class KFactor : Entity, IExtendedEntity<KFactor>
+    {
+        public string Name { get; set; }
+
+        public double Value { get; set; }
+    }
+
+    public enum CurveType
+    {
+        Standard,
+        Reference
+    }
+
+    public enum MeasurementSuperTechnologyType
+    {
+        Absorbance,
+        Fluorescence,
+        Luminescence
+    }
+
+    public class Curve : Entity, IExtendedEntity<Curve>
+    {
+        public string Description { get; set; }
+
+        public CurveType CurveType { get; set; }
+
+        public int MeasurementTechnologyType { get; set; }
+
+        public Guid InstrumentTypeId { get; set; }
+    }
+
+    public enum PlateTemplateType
+    {
+        Predefined,
+        UserDefined
+    }
+
+    public class PlateTemplate : Entity, IExtendedEntity<PlateTemplate>
+    {
+        public string Name { get; set; }
+
+        public PlateTemplateType Type { get; set; }
+
+        public int WellCountX { get; set; }
+
+        public int WellCountY { get; set; }
+    }
+
+    public class PlateAdapter : Entity, IExtendedEntity<PlateAdapter>
+    {
+        public string Name { get; set; }
+
+        public List<PlateTemplate> PlateTemplates { get; set; } = new List<PlateTemplate>();
+    }
+}

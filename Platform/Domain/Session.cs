@@ -1,0 +1,227 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Brimerel.MIP.Platform.Domain
+{
+    [Flags]
+    public enum SessionState
+    {
+        Temporary = 0,
+        ReadOnly = 1,
+        Verified = 2,
+        Expired = 4,
+        Modified = 8
+    }
+
+    public enum SessionAuditTrailMessage
+    {
+        SESSION_IMPORTED,
+        SESSION_STARTED,
+        SESSION_END,
+        SESSION_ABORTED,
+        TEMPERATURE_READ,
+        INSTRUMENT_ERROR
+    }
+
+    /// <summary>
+    /// A measurement session.
+    /// </summary>
+    public class Session : Entity
+    {
+        public string Name { get; set; }
+
+        public SessionState State { get; set; }
+
+        public User User { get; set; }
+
+        public Instrument Instrument { get; set; }
+
+        public Protocol Protocol { get; set; }
+
+        public PlateLayout PlateLayout { get; set; }
+
+        public DateTime CreationTime { get; set; }
+
+        public string Version { get; set; }
+
+        public List<Result> Results { get; set; }
+
+        public List<ExecutionLog> ExecutionLogs { get; set; }
+
+        public DateTime? ExecutionStart { get; set; }
+
+        public DateTime? ExecutionEnd { get; set; }
+
+        public List<AuditTrailSession> AuditTrailSessions { get; set; } = new List<AuditTrailSession>();
+
+        public List<SessionSignature> Signatures { get; set; } = new List<SessionSignature>();
+
+        public void AddAuditTrailSession(AuditTrailSession auditTrailSession)
+        {
+            auditTrailSession.SessionId = Id;
+            AuditTrailSessions.Add(auditTrailSession);
+        }
+
+        public void AddSignature(SessionSignature signature)
+        {
+            signature.SessionId = Id;
+            Signatures.Add(signature);
+        }
+    }
+
+    /// <summary>
+    /// The steps of a session, in the order they run; a child step stands after its parent.
+    /// </summary>
+    public class Protocol : Entity
+    {
+        public List<Step> ProtocolSteps { get; set; } = new List<Step>();
+
+        public void AddStep(Step step)
+        {
+            ProtocolSteps.Add(step);
+        }
+
+        /// <summary>
+        /// Adds a step under parent, right after previous (or first under parent when previous is null).
+        /// </summary>
+        public void AddStep(Step step, Step parent, Step previous)
+        {
+            step.Parent = parent;
+            var anchor = previous ?? parent;
+            var index = anchor == null ? -1 : ProtocolSteps.IndexOf(anchor);
+            if (previous != null && index >= 0)
+            {
+                // after the previous step and the steps under it
+                while (index + 1 < ProtocolSteps.Count && IsUnder(ProtocolSteps[index + 1], previous))
+                {
+                    index++;
+                }
+            }
+
+            ProtocolSteps.Insert(index + 1, step);
+        }
+
+        private static bool IsUnder(Step step, Step ancestor)
+        {
+            for (var p = step.Parent; p != null; p = p.Parent)
+            {
+                if (p == ancestor)
+                {
+                    return true;
+                }
+            }
+
+            return false;
+        }
+    }
+
+    public class Step : Entity
+    {
+        public Step Parent { get; set; }
+    }
+
+    public class ProtocolStep : Step
+    {
+    }
+
+    public class PlateLayout : Entity
+    {
+        public List<Plate> Plates { get; set; } = new List<Plate>();
+
+        public List<SampleGroup> SampleGroups { get; set; } = new List<SampleGroup>();
+
+        public PlateTemplate DefaultPlateTemplate { get; set; }
+    }
+
+    public class Plate : Entity
+    {
+        public int PlateNumber { get; set; }
+
+        public string Name { get; set; }
+
+        public List<Well> Wells { get; set; } = new List<Well>();
+
+        public PlateTemplate PlateTemplate { get; set; }
+
+        public Well GetWell(WellCoordinate coordinate)
+        {
+            return Wells.FirstOrDefault(w => w.WellLocationX == coordinate.X && w.WellLocationY == coordinate.Y);
+        }
+    }
+
+    public class Well : Entity
+    {
+        public ushort WellLocationX { get; set; }
+
+        public ushort WellLocationY { get; set; }
+    }
+
+    /// <summary>
+    /// Coordinate of a well: x is the column, y the row, both from 0.
+    /// </summary>
+    public struct WellCoordinate
+    {
+        public WellCoordinate(int x, int y)
+        {
+            X = x;
+            Y = y;
+        }
+
+        public int X { get; }
+
+        public int Y { get; }
+    }
+
+    public class SampleGroup : Entity
+    {
+        public string Name { get; set; }
+    }
+
+    public class Result : Entity
+    {
+        public ulong ResultIndex { get; set; }
+
+        public int Iteration { get; set; }
+
+        public ProtocolStep ProtocolStep { get; set; }
+
+        public int WellPointX { get; set; }
+
+        public int WellPointY { get; set; }
+
+        public Well Well { get; set; }
+
+        public int EmissionWavelength { get; set; }
+
+        public int ExcitationWavelength { get; set; }
+
+        public double MeasurementValue { get; set; }
+
+        public bool Saturation { get; set; }
+
+        public int RelativeMeasurementTime { get; set; }
+    }
+
+    /// <summary>
+    /// An entry of a session's run log.
+    /// </summary>
+    public class ExecutionLog : Entity
+    {
+        public Session Session { get; set; }
+
+        public User User { get; set; }
+
+        public DateTime EntryTime { get; set; }
+
+        public int Severity { get; set; }
+
+        public int? MessageType { get; set; }
+
+        public bool IsControlStep { get; set; }
+
+        public Guid? StepId { get; set; }
+
+        public string Message { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using Brimerel.MIP.Platform.Domain;
+
+namespace Brimerel.MIP.Platform.ApplicationServices
+{
+    /// <summary>
+    /// Audit trail service.
+    /// </summary>
+    public interface IAuditTrailService : IApplicationService
+    {
+        void AddLoginAudit(AuditTrailLogin auditTrailLogin);
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+using Brimerel.MIP.Platform.Domain;
+
+namespace Brimerel.MIP.Platform.ApplicationServices
+{
+    /// <summary>
+    /// Settings, users and user groups of the platform.
+    /// </summary>
+    public interface ISettingsService : IApplicationService
+    {
+        PlateTemplate GetPlateTemplate(Guid templateId);
+    }
+}
