@@ -651,7 +651,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
 						AuditTrailXmlDocument.RecordGroup.Security.ToString(),
 						null);
 			}
-			PublishKFactorsEvent(oldKFactor);
+			PublishKFactorsEvent(kFactor);
 		}
 
 		public bool IsCloudSessionsEnabled()

@@ -36,14 +36,14 @@ namespace Brimerel.MIP.Tests
     {
         /// <summary>
         /// Points the Repository at a new store file holding a user with keys, a group that gives
-        /// the user the rights, and the other parts given.
+        /// the user the rights, and the other parts given for the user.
         /// </summary>
         public TestStore(ApplicationVersion version = ApplicationVersion.Professional, params Activity[] rights)
             : this(version, null, rights)
         {
         }
 
-        public TestStore(ApplicationVersion version, Dictionary<string, object> parts, params Activity[] rights)
+        public TestStore(ApplicationVersion version, Func<User, Dictionary<string, object>> parts, params Activity[] rights)
         {
             User = NewUser("tester");
             var group = new UserGroup
@@ -54,7 +54,7 @@ namespace Brimerel.MIP.Tests
                 Privileges = rights.Select(a => new Privilege { Id = Guid.NewGuid(), Activity = a }).ToList()
             };
             var content = new Dictionary<string, object> { { "Users", new[] { User } }, { "UserGroups", new[] { group } } };
-            foreach (var part in parts ?? new Dictionary<string, object>())
+            foreach (var part in parts == null ? new Dictionary<string, object>() : parts(User))
             {
                 content[part.Key] = part.Value;
             }
