@@ -34,8 +34,9 @@ namespace Brimerel.MIP.Platform.Domain
         public string PublicKey { get; set; }
 
         /// <summary>
-        /// The user's RSA private key (PKCS#8, base64).
+        /// The user's RSA private key (PKCS#8, base64); left out of audit records and XML exports.
         /// </summary>
+        [System.Xml.Serialization.XmlIgnore]
         public string PrivateKey { get; set; }
     }
 

@@ -1,28 +1,51 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
 using Brimerel.MIP.Platform.Domain;
 
 namespace Brimerel.MIP.Platform.Security
 {
     /// <summary>
     /// RSA signatures of the audit data dumps and of native exports.
+    /// Keys: <see cref="User.PublicKey"/> is the base64 of an RSA SubjectPublicKeyInfo (DER),
+    /// <see cref="User.PrivateKey"/> the base64 of an RSA PKCS#8 private key (DER); an
+    /// <see cref="ExportSignature.PublicKey"/> has the form of User.PublicKey.
+    /// A signature is RSA PKCS#1 v1.5 over the SHA-256 hash of the signed bytes.
     /// </summary>
     public static class CryptoProvider
     {
         /// <summary>
-        /// Signs the data dump's compressed XML with the user's private key.
+        /// Signs the data dump's compressed XML with the user's private key into its Signature.
         /// </summary>
         public static void AddSignatures(DataDump dataDump, User user)
         {
-            throw new NotImplementedException();
+            if (string.IsNullOrEmpty(user.PrivateKey))
+            {
+                throw new CryptographicException(string.Format("User ({0}) has no private key to sign the audit record with", user.Name));
+            }
+
+            using (var rsa = RSA.Create())
+            {
+                rsa.ImportPkcs8PrivateKey(Convert.FromBase64String(user.PrivateKey), out _);
+                dataDump.Signature = rsa.SignData(dataDump.CompressedXml, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            }
         }
 
         /// <summary>
-        /// The user whose key verifies the data dump; throws when no user's key does.
+        /// The user whose public key verifies the data dump; throws when no user's key does.
         /// </summary>
         public static User VerifyDataAndSelectKeyAndUser(DataDump dataDump, IEnumerable<User> users)
         {
-            throw new NotImplementedException();
+            var candidates = users.ToList();
+            var user = candidates.FirstOrDefault(u => Verify(dataDump.CompressedXml, dataDump.Signature, u.PublicKey));
+            if (user == null)
+            {
+                throw new CryptographicException(string.Format("The signature of data dump {0} is not valid for any of the users ({1})",
+                        dataDump.Id, string.Join(", ", candidates.Select(u => u.Name))));
+            }
+
+            return user;
         }
 
         /// <summary>
@@ -30,7 +53,21 @@ namespace Brimerel.MIP.Platform.Security
         /// </summary>
         public static bool ValidateExportedSignatures(byte[] content, List<ExportSignature> signatures)
         {
-            throw new NotImplementedException();
+            return signatures.All(s => Verify(content, s.Signature, s.PublicKey));
+        }
+
+        private static bool Verify(byte[] data, byte[] signature, string publicKey)
+        {
+            if (data == null || signature == null || string.IsNullOrEmpty(publicKey))
+            {
+                return false;
+            }
+
+            using (var rsa = RSA.Create())
+            {
+                rsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKey), out _);
+                return rsa.VerifyData(data, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            }
         }
     }
 }

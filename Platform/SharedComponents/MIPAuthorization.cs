@@ -1,5 +1,7 @@
 using System;
+using System.Linq;
 using Brimerel.MIP.Platform.Domain;
+using Brimerel.MIP.Platform.FileStorage;
 
 namespace Brimerel.MIP.Platform.SharedComponents
 {
@@ -13,7 +15,9 @@ namespace Brimerel.MIP.Platform.SharedComponents
         /// </summary>
         public static bool RequireRightsFor(User user, params Activity[] activities)
         {
-            throw new NotImplementedException();
+            return Repository.Instance.GetAllUserGroups()
+                    .Where(g => g.UserSids.Contains(user.Sid))
+                    .Any(g => g.Privileges.Any(p => activities.Contains(p.Activity)));
         }
     }
 }

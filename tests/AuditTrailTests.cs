@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Xml.Linq;
+using Brimerel.MIP.Platform.ApplicationServices;
+using Brimerel.MIP.Platform.Domain;
+using Brimerel.MIP.Platform.Security;
+using Brimerel.MIP.Stubs;
+using Xunit;
+
+namespace Brimerel.MIP.Tests
+{
+    public class AuditTrailTests
+    {
+        private static AuditTrailService Service(User user)
+        {
+            return new AuditTrailService(new ListLog(), new EventPublisher(), new SignedInAuthorization(user, ApplicationVersion.Professional));
+        }
+
+        [Fact]
+        public void LoginsAreRecordedAndListedByUserTypeAndDate()
+        {
+            var admin = AuditSetup.NewUser("admin");
+            var analyst = AuditSetup.NewUser("analyst");
+            AuditSetup.Store(new[] { admin, analyst });
+            var service = Service(admin);
+            var day = new DateTime(2026, 3, 2, 8, 0, 0, DateTimeKind.Utc);
+            service.AddLoginAudit(new AuditTrailLogin { Id = Guid.NewGuid(), UserId = admin.Id, UserSid = admin.Sid, Date = day, ComputerName = "PC1", Success = true });
+            service.AddLoginAudit(new AuditTrailLogin { Id = Guid.NewGuid(), UserId = analyst.Id, UserSid = analyst.Sid, Date = day.AddDays(1), ComputerName = "PC2" });
+            service.AddLoginAudit(new AuditTrailLogin { Id = Guid.NewGuid(), UserId = analyst.Id, UserSid = analyst.Sid, Date = day.AddDays(3), ComputerName = "PC2" });
+            var logins = new List<AuditTrailRecordType> { AuditTrailRecordType.Login };
+
+            Assert.Equal(3, service.GetAuditTrailRecords(null, logins, null, null).Logins.Count);
+            Assert.Equal("PC1", service.GetAuditTrailRecords(admin.Id, logins, null, null).Logins.Single().ComputerName);
+            Assert.Equal(day.AddDays(1), service.GetAuditTrailRecords(analyst.Id, logins, day.AddHours(1), day.AddDays(2)).Logins.Single().Date);
+            Assert.Empty(service.GetAuditTrailRecords(null, new[] { AuditTrailRecordType.Session }, null, null).Logins);
+            Assert.Throws<ArgumentNullException>(() => service.AddLoginAudit(null));
+        }
+
+        [Fact]
+        public void ExportHoldsEachStoredRecordAskedFor()
+        {
+            var admin = AuditSetup.NewUser("admin");
+            AuditSetup.Store(new[] { admin }, Activity.ChangeSettings, Activity.ChangeUserRights);
+            var settings = AuditSetup.Settings(admin, new EventPublisher());
+            var service = Service(admin);
+            var login = new AuditTrailLogin { Id = Guid.NewGuid(), UserId = admin.Id, UserSid = admin.Sid, Date = DateTime.UtcNow, ComputerName = "PC1", Success = true };
+            service.AddLoginAudit(login);
+            settings.SaveApplicationSettings(new ApplicationSettings { Id = settings.GetApplicationSettings().Id, CheckPlateBeforeExecution = !settings.GetApplicationSettings().CheckPlateBeforeExecution });
+            settings.AddUserGroup(new UserGroup { Id = Guid.NewGuid(), Name = "Analysts", UserSids = { "S-1-analyst" } });
+            var records = AuditSetup.Records();
+            var group = records.Settings.Single();
+            var setting = records.ApplicationSettings.Single();
+
+            var export = service.GetXmlStringFromAuditTrailRecords(new Dictionary<Guid, AuditTrailRecordType>
+            {
+                { login.Id, AuditTrailRecordType.Login },
+                { group.Id, AuditTrailRecordType.Session },
+                { setting.Id, AuditTrailRecordType.Session },
+                { Guid.NewGuid(), AuditTrailRecordType.Session }
+            });
+
+            Assert.True(export.Success);
+            var xml = XDocument.Load(export.RecordStream).Root;
+            Assert.Equal("admin", (string)xml.Attribute("User"));
+            Assert.Equal("PC1", (string)xml.Element("Login").Attribute("ComputerName"));
+            Assert.Equal(group.Id.ToString(), (string)xml.Element("Settings").Attribute("Id"));
+            Assert.Equal("Analysts", (string)xml.Element("Settings").Descendants("Value").Single(v => (string)v.Attribute("Path") == "Name").Attribute("New"));
+            Assert.Equal("CheckPlateBeforeExecution", (string)xml.Element("ApplicationSetting").Attribute("PropertyName"));
+            Assert.Equal(3, xml.Elements().Count());
+        }
+
+        [Fact]
+        public void ExportOfUnknownIdsFails()
+        {
+            var admin = AuditSetup.NewUser("admin");
+            AuditSetup.Store(new[] { admin });
+
+            var export = Service(admin).GetXmlStringFromAuditTrailRecords(new Dictionary<Guid, AuditTrailRecordType>
+            {
+                { Guid.NewGuid(), AuditTrailRecordType.Login },
+                { Guid.NewGuid(), AuditTrailRecordType.Session }
+            });
+
+            Assert.False(export.Success);
+            Assert.Empty(XDocument.Load(export.RecordStream).Root.Elements());
+        }
+
+        [Fact]
+        public void TamperedSignaturesAreRefused()
+        {
+            var admin = AuditSetup.NewUser("admin");
+            var other = AuditSetup.NewUser("other", RSA.Create(2048));
+            var session = new Session { Id = Guid.NewGuid(), Name = "Run 1" };
+            var dump = new SessionTracker(admin, null, session, "imported", true, false).AuditTrail.DataDump;
+            var signature = new ExportSignature { PublicKey = admin.PublicKey, Signature = dump.Signature };
+
+            Assert.Same(admin, CryptoProvider.VerifyDataAndSelectKeyAndUser(dump, new[] { other, admin }));
+            Assert.Throws<CryptographicException>(() => CryptoProvider.VerifyDataAndSelectKeyAndUser(dump, new[] { other }));
+            Assert.True(CryptoProvider.ValidateExportedSignatures(dump.CompressedXml, new List<ExportSignature> { signature }));
+            dump.CompressedXml[dump.CompressedXml.Length / 2] ^= 1;
+            var refused = Assert.Throws<CryptographicException>(() => CryptoProvider.VerifyDataAndSelectKeyAndUser(dump, new[] { admin }));
+            Assert.Contains("not valid", refused.Message);
+            Assert.False(CryptoProvider.ValidateExportedSignatures(dump.CompressedXml, new List<ExportSignature> { signature }));
+        }
+    }
+}
