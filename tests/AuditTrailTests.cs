@@ -6,25 +6,24 @@ using System.Xml.Linq;
 using Brimerel.MIP.Platform.ApplicationServices;
 using Brimerel.MIP.Platform.Domain;
 using Brimerel.MIP.Platform.Security;
-using Brimerel.MIP.Stubs;
 using Xunit;
 
 namespace Brimerel.MIP.Tests
 {
     public class AuditTrailTests
     {
-        private static AuditTrailService Service(User user)
+        private static AuditTrailService Service(TestStore store)
         {
-            return new AuditTrailService(new ListLog(), new EventPublisher(), new SignedInAuthorization(user, ApplicationVersion.Professional));
+            return new AuditTrailService(store.Log, store.Publisher, store.Authorization);
         }
 
         [Fact]
         public void LoginsAreRecordedAndListedByUserTypeAndDate()
         {
-            var admin = AuditSetup.NewUser("admin");
-            var analyst = AuditSetup.NewUser("analyst");
-            AuditSetup.Store(new[] { admin, analyst });
-            var service = Service(admin);
+            var store = new TestStore();
+            var admin = store.User;
+            var analyst = TestStore.NewUser("analyst");
+            var service = Service(store);
             var day = new DateTime(2026, 3, 2, 8, 0, 0, DateTimeKind.Utc);
             service.AddLoginAudit(new AuditTrailLogin { Id = Guid.NewGuid(), UserId = admin.Id, UserSid = admin.Sid, Date = day, ComputerName = "PC1", Success = true });
             service.AddLoginAudit(new AuditTrailLogin { Id = Guid.NewGuid(), UserId = analyst.Id, UserSid = analyst.Sid, Date = day.AddDays(1), ComputerName = "PC2" });
@@ -41,10 +40,10 @@ namespace Brimerel.MIP.Tests
         [Fact]
         public void ExportHoldsEachStoredRecordAskedFor()
         {
-            var admin = AuditSetup.NewUser("admin");
-            AuditSetup.Store(new[] { admin }, Activity.ChangeSettings, Activity.ChangeUserRights);
-            var settings = AuditSetup.Settings(admin, new EventPublisher());
-            var service = Service(admin);
+            var store = new TestStore(ApplicationVersion.Professional, Activity.ChangeSettings, Activity.ChangeUserRights);
+            var admin = store.User;
+            var settings = AuditSetup.Settings(store);
+            var service = Service(store);
             var login = new AuditTrailLogin { Id = Guid.NewGuid(), UserId = admin.Id, UserSid = admin.Sid, Date = DateTime.UtcNow, ComputerName = "PC1", Success = true };
             service.AddLoginAudit(login);
             settings.SaveApplicationSettings(new ApplicationSettings { Id = settings.GetApplicationSettings().Id, CheckPlateBeforeExecution = !settings.GetApplicationSettings().CheckPlateBeforeExecution });
@@ -63,7 +62,7 @@ namespace Brimerel.MIP.Tests
 
             Assert.True(export.Success);
             var xml = XDocument.Load(export.RecordStream).Root;
-            Assert.Equal("admin", (string)xml.Attribute("User"));
+            Assert.Equal(admin.Name, (string)xml.Attribute("User"));
             Assert.Equal("PC1", (string)xml.Element("Login").Attribute("ComputerName"));
             Assert.Equal(group.Id.ToString(), (string)xml.Element("Settings").Attribute("Id"));
             Assert.Equal("Analysts", (string)xml.Element("Settings").Descendants("Value").Single(v => (string)v.Attribute("Path") == "Name").Attribute("New"));
@@ -74,10 +73,7 @@ namespace Brimerel.MIP.Tests
         [Fact]
         public void ExportOfUnknownIdsFails()
         {
-            var admin = AuditSetup.NewUser("admin");
-            AuditSetup.Store(new[] { admin });
-
-            var export = Service(admin).GetXmlStringFromAuditTrailRecords(new Dictionary<Guid, AuditTrailRecordType>
+            var export = Service(new TestStore()).GetXmlStringFromAuditTrailRecords(new Dictionary<Guid, AuditTrailRecordType>
             {
                 { Guid.NewGuid(), AuditTrailRecordType.Login },
                 { Guid.NewGuid(), AuditTrailRecordType.Session }
@@ -90,8 +86,8 @@ namespace Brimerel.MIP.Tests
         [Fact]
         public void TamperedSignaturesAreRefused()
         {
-            var admin = AuditSetup.NewUser("admin");
-            var other = AuditSetup.NewUser("other", RSA.Create(2048));
+            var admin = TestStore.NewUser("admin");
+            var other = TestStore.NewUser("other");
             var session = new Session { Id = Guid.NewGuid(), Name = "Run 1" };
             var dump = new SessionTracker(admin, null, session, "imported", true, false).AuditTrail.DataDump;
             var signature = new ExportSignature { PublicKey = admin.PublicKey, Signature = dump.Signature };

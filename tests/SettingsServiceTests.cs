@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Security;
-using System.Security.Cryptography;
-using System.Text.Json;
 using Brimerel.MIP.Platform.ApplicationServices;
 using Brimerel.MIP.Platform.Domain;
 using Brimerel.MIP.Platform.FileStorage;
@@ -15,41 +12,14 @@ using Xunit;
 namespace Brimerel.MIP.Tests
 {
     /// <summary>
-    /// Users with keys and rights, seeded into a fresh store file, and services built as a caller builds them.
+    /// Services built as a caller builds them, on a test store.
     /// </summary>
     internal static class AuditSetup
     {
-        public static readonly RSA Key = RSA.Create(2048);
-
-        public static User NewUser(string name, RSA key = null)
+        public static SettingsService Settings(TestStore store, ApplicationVersion? version = null)
         {
-            key = key ?? Key;
-            return new User
-            {
-                Id = Guid.NewGuid(), Name = name, Sid = "S-1-" + name, DomainName = "LAB", FullName = name + " Lab",
-                PublicKey = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()),
-                PrivateKey = Convert.ToBase64String(key.ExportPkcs8PrivateKey())
-            };
-        }
-
-        /// <summary>
-        /// A store holding the users; the first one is in a group with the given rights.
-        /// </summary>
-        public static void Store(User[] users, params Activity[] rights)
-        {
-            var group = new UserGroup
-            {
-                Id = Guid.NewGuid(), Name = "Admins", UserSids = new List<string> { users[0].Sid },
-                Privileges = rights.Select(a => new Privilege { Id = Guid.NewGuid(), Activity = a }).ToList()
-            };
-            var path = Path.Combine(Path.GetTempPath(), "audit-" + Guid.NewGuid() + ".json");
-            File.WriteAllText(path, JsonSerializer.Serialize(new { Users = users, UserGroups = new[] { group } }));
-            Repository.StorePath = path;
-        }
-
-        public static SettingsService Settings(User user, IEventPublisher publisher, ApplicationVersion version = ApplicationVersion.Professional)
-        {
-            return new SettingsService(new ListLog(), publisher, new SignedInAuthorization(user, version), new ApplicationInformation());
+            var authorization = version == null ? store.Authorization : new SignedInAuthorization(store.User, version.Value);
+            return new SettingsService(store.Log, store.Publisher, authorization, new ApplicationInformation());
         }
 
         public static AuditTrailRecordModel Records()
@@ -63,11 +33,9 @@ namespace Brimerel.MIP.Tests
         [Fact]
         public void SavedSettingsComeBackAuditedSignedAndAnnounced()
         {
-            var admin = AuditSetup.NewUser("admin");
-            AuditSetup.Store(new[] { admin }, Activity.ChangeSettings);
-            var publisher = new EventPublisher();
-            var service = AuditSetup.Settings(admin, publisher);
-            var other = AuditSetup.Settings(admin, publisher);
+            var store = new TestStore(ApplicationVersion.Professional, Activity.ChangeSettings);
+            var service = AuditSetup.Settings(store);
+            var other = AuditSetup.Settings(store);
             ApplicationSettings announced = null;
             other.ApplicationSettingsUpdated += (s, e) => announced = e;
             var before = service.GetApplicationSettings();
@@ -86,19 +54,19 @@ namespace Brimerel.MIP.Tests
             Assert.Equal(new[] { "CheckPlateBeforeExecution", "LeavePlateInAfterExecution" }, records.Select(r => r.PropertyName).OrderBy(n => n));
             var record = records.Single(r => r.PropertyName == "CheckPlateBeforeExecution");
             Assert.Equal(before.CheckPlateBeforeExecution.ToString(), record.OldValue);
-            Assert.Equal(admin.Id, record.UserId);
-            Assert.Same(admin, CryptoProvider.VerifyDataAndSelectKeyAndUser(record.DataDump, new[] { AuditSetup.NewUser("x", RSA.Create(2048)), admin }));
+            Assert.Equal((!before.CheckPlateBeforeExecution).ToString(), record.NewValue);
+            Assert.Equal(store.User.Id, record.UserId);
+            Assert.Same(store.User, CryptoProvider.VerifyDataAndSelectKeyAndUser(record.DataDump, new[] { TestStore.NewUser("other"), store.User }));
         }
 
         [Fact]
         public void UnchangedSaveAndOtherEditionsWriteNoAuditRecord()
         {
-            var admin = AuditSetup.NewUser("admin");
-            AuditSetup.Store(new[] { admin }, Activity.ChangeSettings, Activity.ChangeUserRights);
-            var professional = AuditSetup.Settings(admin, new EventPublisher());
+            var store = new TestStore(ApplicationVersion.Professional, Activity.ChangeSettings, Activity.ChangeUserRights);
+            var professional = AuditSetup.Settings(store);
             professional.SaveApplicationSettings(professional.GetApplicationSettings());
 
-            var dde = AuditSetup.Settings(admin, new EventPublisher(), ApplicationVersion.DDE);
+            var dde = AuditSetup.Settings(store, ApplicationVersion.DDE);
             var settings = dde.GetApplicationSettings();
             dde.SaveApplicationSettings(new ApplicationSettings { Id = settings.Id, CheckPlateBeforeExecution = !settings.CheckPlateBeforeExecution });
             Assert.True(dde.AddUserGroup(new UserGroup { Id = Guid.NewGuid(), Name = "Readers" }));
@@ -112,43 +80,40 @@ namespace Brimerel.MIP.Tests
         [Fact]
         public void UsersSettingsKeysAndLocks()
         {
-            var admin = AuditSetup.NewUser("admin");
-            var analyst = AuditSetup.NewUser("analyst");
-            AuditSetup.Store(new[] { admin, analyst });
-            var publisher = new EventPublisher();
-            var service = AuditSetup.Settings(admin, publisher);
+            var store = new TestStore();
+            var user = store.User;
+            var service = AuditSetup.Settings(store);
             ReleaseLocksEvent released = null;
-            publisher.GetEvent<ReleaseLocksEvent>().Subscribe(e => released = e);
+            store.Publisher.GetEvent<ReleaseLocksEvent>().Subscribe(e => released = e);
 
-            Assert.Equal(new[] { "admin", "analyst" }, service.GetUsers().Select(u => u.Name).OrderBy(n => n));
-            Assert.Equal(analyst.Id, service.GetUserWithLoginInfo(new UserLoginInfo { Sid = analyst.Sid }).Id);
-            service.UpdateUserSettings(analyst.Sid, new UserSettings { Settings = { ["theme"] = "dark" } });
-            Assert.Equal("dark", service.GetUserSettings(analyst.Sid).Settings["theme"]);
+            Assert.Equal(user.Id, service.GetUsers().Single().Id);
+            Assert.Equal(user.Id, service.GetUserWithLoginInfo(new UserLoginInfo { Sid = user.Sid }).Id);
+            service.UpdateUserSettings(user.Sid, new UserSettings { Settings = { ["theme"] = "dark" } });
+            Assert.Equal("dark", service.GetUserSettings(user.Sid).Settings["theme"]);
 
-            var newKey = RSA.Create(2048);
-            var rekeyed = AuditSetup.NewUser("analyst", newKey);
-            rekeyed.Id = analyst.Id;
+            var rekeyed = TestStore.NewUser(user.Name);
+            rekeyed.Id = user.Id;
             var stored = service.UpdateSecurityKeys(rekeyed);
 
             Assert.Equal(rekeyed.PublicKey, stored.PublicKey);
-            Assert.Equal(rekeyed.PublicKey, Repository.Instance.GetUser(analyst.Id, true).PublicKey);
+            Assert.Equal(rekeyed.PrivateKey, Repository.Instance.GetUser(user.Id, true).PrivateKey);
             var audit = AuditSetup.Records().Settings.Single();
             Assert.Equal(AuditTrailActionType.Update, audit.ActionType);
-            Assert.Equal(analyst.Id, audit.TargetId);
+            Assert.Equal(user.Id, audit.TargetId);
             Assert.Equal("Security keys created", audit.Comment);
-            Assert.Equal(analyst.Id, CryptoProvider.VerifyDataAndSelectKeyAndUser(audit.DataDump, new[] { stored }).Id);
+            Assert.Equal(user.Id, CryptoProvider.VerifyDataAndSelectKeyAndUser(audit.DataDump, new[] { stored }).Id);
 
-            service.ReleaseUserLocks(analyst, "LAB-PC-7");
+            service.ReleaseUserLocks(user, "LAB-PC-7");
             Assert.Equal("LAB-PC-7", released.ComputerName);
-            Assert.Same(analyst, released.User);
+            Assert.Same(user, released.User);
         }
 
         [Fact]
         public void GroupsAreStoredAndAudited()
         {
-            var admin = AuditSetup.NewUser("admin");
-            AuditSetup.Store(new[] { admin }, Activity.ChangeUserRights);
-            var service = AuditSetup.Settings(admin, new EventPublisher());
+            var privileges = new[] { Activity.CreateSession, Activity.ChangeUserRights }.Select(a => new Privilege { Id = Guid.NewGuid(), Activity = a });
+            var store = new TestStore(ApplicationVersion.Professional, new Dictionary<string, object> { { "Privileges", privileges } }, Activity.ChangeUserRights);
+            var service = AuditSetup.Settings(store);
             var group = new UserGroup
             {
                 Id = Guid.NewGuid(), Name = "Analysts", UserSids = { "S-1-analyst" },
@@ -158,7 +123,7 @@ namespace Brimerel.MIP.Tests
             Assert.True(service.AddUserGroup(group));
             Assert.True(service.UpdateUserGroup(new UserGroup { Id = group.Id, Name = "Senior analysts", UserSids = group.UserSids, Privileges = group.Privileges }));
             Assert.Equal("Senior analysts", service.GetUserGroups().Single(g => g.Id == group.Id).Name);
-            Assert.Contains(service.GetPrivileges(), p => p.Activity == Activity.ChangeUserRights);
+            Assert.Equal(2, service.GetPrivileges().Count());
             Assert.True(service.RemoveUserGroup(group.Id));
             Assert.False(service.RemoveUserGroup(group.Id));
 
@@ -172,9 +137,8 @@ namespace Brimerel.MIP.Tests
         [Fact]
         public void UserWithoutTheRightIsRefusedNamingTheMethod()
         {
-            var clerk = AuditSetup.NewUser("clerk");
-            AuditSetup.Store(new[] { clerk }, Activity.CreateSession);
-            var service = AuditSetup.Settings(clerk, new EventPublisher());
+            var store = new TestStore(ApplicationVersion.Professional, Activity.CreateSession);
+            var service = AuditSetup.Settings(store);
             var settings = service.GetApplicationSettings();
 
             var saving = Assert.Throws<SecurityException>(() => service.SaveApplicationSettings(

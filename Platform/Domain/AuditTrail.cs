@@ -112,7 +112,7 @@ namespace Brimerel.MIP.Platform.Domain
             foreach (var change in _changes)
             {
                 writer.WriteStartElement("Value");
-                WriteAttribute(writer, "Path", change.Item1);
+                WriteAttribute(writer, "Path", change.Item1.Length == 0 ? null : change.Item1);
                 WriteAttribute(writer, "Old", change.Item2);
                 WriteAttribute(writer, "New", change.Item3);
                 writer.WriteEndElement();
@@ -355,7 +355,7 @@ namespace Brimerel.MIP.Platform.Domain
                 _writer.WriteStartElement("DataDump");
                 DiffProperty.WriteAttribute(_writer, "Signature", dataDump.Signature == null ? null : Convert.ToBase64String(dataDump.Signature));
                 using (var zip = new GZipStream(new MemoryStream(dataDump.CompressedXml), CompressionMode.Decompress))
-                using (var reader = XmlReader.Create(zip))
+                using (var reader = XmlReader.Create(zip, new XmlReaderSettings { IgnoreWhitespace = true }))
                 {
                     reader.MoveToContent();
                     _writer.WriteNode(reader, true);
