@@ -112,7 +112,7 @@ namespace Brimerel.MIP.Tests
         public void GroupsAreStoredAndAudited()
         {
             var privileges = new[] { Activity.CreateSession, Activity.ChangeUserRights }.Select(a => new Privilege { Id = Guid.NewGuid(), Activity = a });
-            var store = new TestStore(ApplicationVersion.Professional, new Dictionary<string, object> { { "Privileges", privileges } }, Activity.ChangeUserRights);
+            var store = new TestStore(ApplicationVersion.Professional, user => new Dictionary<string, object> { { "Privileges", privileges } }, Activity.ChangeUserRights);
             var service = AuditSetup.Settings(store);
             var group = new UserGroup
             {
