@@ -2,25 +2,26 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 
 namespace Brimerel.MIP.Platform.Common
 {
     public static class CommonHelpers
     {
         /// <summary>
-        /// File version of the platform.
+        /// File version of the platform assembly.
         /// </summary>
         public static FileVersionInfo GetAssemblyFileVersion()
         {
-            throw new NotImplementedException();
+            return FileVersionInfo.GetVersionInfo(typeof(CommonHelpers).Assembly.Location);
         }
 
         /// <summary>
-        /// The file's content in a memory stream.
+        /// The file's content in a memory stream, at its start.
         /// </summary>
         public static Stream GetMemStream(string path)
         {
-            throw new NotImplementedException();
+            return new MemoryStream(File.ReadAllBytes(path));
         }
 
         /// <summary>
@@ -28,15 +29,22 @@ namespace Brimerel.MIP.Platform.Common
         /// </summary>
         public static byte[] Combine(List<byte[]> arrays)
         {
-            throw new NotImplementedException();
+            return arrays.SelectMany(a => a).ToArray();
         }
 
         /// <summary>
-        /// A copy of the stream from its start.
+        /// A copy of the stream from its start; the stream keeps its position. The copy stands at
+        /// the stream's position when keepPosition is set, else at its start.
         /// </summary>
         public static Stream Copy(this Stream stream, bool keepPosition)
         {
-            throw new NotImplementedException();
+            var position = stream.Position;
+            var copy = new MemoryStream();
+            stream.Position = 0;
+            stream.CopyTo(copy);
+            stream.Position = position;
+            copy.Position = keepPosition ? position : 0;
+            return copy;
         }
     }
 }
