@@ -164,8 +164,8 @@ namespace Brimerel.MIP.Platform.ApplicationServices
         /// <returns></returns>
         public IEnumerable<Instrument> GetInstruments(bool includeChilds = false, bool includeSnapshots = false)
         {
-            // Both flags are ignored; the repository is always asked with true.
-            return Repository.Instance.GetAllInstruments(true);
+            // includeChilds is ignored; snapshot instruments are listed only when includeSnapshots is true.
+            return Repository.Instance.GetAllInstruments(includeSnapshots);
         }
 
         /// <summary>
