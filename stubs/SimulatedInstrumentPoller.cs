@@ -112,7 +112,9 @@ namespace Brimerel.MIP.Stubs
                     {
                         product = _reported[serial];
                         _reported.Remove(serial);
-                        LostInstrument?.Invoke(this, new InstrumentInfoEventArgs { Instrument = CreateInfo(serial, product) });
+                        var lost = CreateInfo(serial, product);
+                        lost.State = InstrumentState.ConnectionLost;
+                        LostInstrument?.Invoke(this, new InstrumentInfoEventArgs { Instrument = lost });
                     }
                 }
             }
