@@ -7,6 +7,5 @@ namespace Brimerel.MIP.Platform.ApplicationServices
     /// </summary>
     public interface IAuditTrailService : IApplicationService
     {
-        void AddLoginAudit(AuditTrailLogin auditTrailLogin);
     }
 }

@@ -137,7 +137,7 @@ namespace Brimerel.MIP.Tests
 
             var session = ImportOne(Service(store), store, path, ImportFileType.SkyUsbExport);
 
-            Assert.Equal(2, session.PlateLayout.Plates.Count);
+            Assert.Equal(new[] { "Cuvette 1", "Cuvette 2" }, session.PlateLayout.Plates.Select(p => p.Name));
             Assert.All(session.PlateLayout.Plates, p => Assert.Equal((1, 1, 1), (p.Wells.Count, p.PlateTemplate.WellCountX, p.PlateTemplate.WellCountY)));
             var step = Assert.IsType<MeasurementStep>(Assert.Single(session.Protocol.ProtocolSteps));
             Assert.Equal((2, 400, 420, 10), (step.MeasurementType, step.StartWavelength, step.EndWavelength, step.WavelengthStep));

@@ -169,8 +169,7 @@ namespace Brimerel.MIP.Platform.Domain
 
     public enum AbortType
     {
-        AbortNowNoActions,
-        AbortAfterStep
+        AbortNowNoActions
     }
 
     public enum CommandType
@@ -197,7 +196,6 @@ namespace Brimerel.MIP.Platform.Domain
 
     public enum CommunicationMessageType
     {
-        Error,
         HandshakeFail,
         StartupChecksFailed,
         UnknownInstrument,
@@ -316,8 +314,5 @@ namespace Brimerel.MIP.Platform.Domain
 
     public class StepIterationChangedEventArgs : EventArgs
     {
-        public Guid StepId { get; set; }
-
-        public int Iteration { get; set; }
     }
 }

@@ -86,8 +86,7 @@ namespace Brimerel.MIP.Platform.Domain
     public enum MeasurementSuperTechnologyType
     {
         Absorbance,
-        Fluorescence,
-        Luminescence
+        Fluorescence
     }
 
     public class Curve : Entity, IExtendedEntity<Curve>
