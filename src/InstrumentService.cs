@@ -585,11 +585,12 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                 Log.Write(_logLevel, logMessage);
             }
 
-            // Only instruments with a communication protocol have a live connection to mark lost.
-            // The indexer throws if the serial is not registered.
-            if (!string.IsNullOrWhiteSpace(e.Instrument.CommProtocol))
+            // Only instruments with a communication protocol have a live connection to mark lost;
+            // a serial that is no longer registered (a removed instrument) has none.
+            InstrumentControlState lostState;
+            if (!string.IsNullOrWhiteSpace(e.Instrument.CommProtocol) && _instruments.TryGetValue(e.Instrument.SerialNumber, out lostState))
             {
-                _instruments[e.Instrument.SerialNumber].HandleConnectionLost();
+                lostState.HandleConnectionLost();
             }
 
             // The lock is released and the state removed even when no connection handling was
@@ -605,8 +606,11 @@ namespace Brimerel.MIP.Platform.ApplicationServices
             // or removed while the loop runs.
             foreach (var locked in _instruments.Where(e => e.Value.Info.State == InstrumentState.Locked))
             {
-                if (!IsLocked(locked.Value.Info.SerialNumber))
+                // The placeholder has none of this service's handlers, so it is taken out (only while
+                // it is still there) and CreateEngineForNewInstrument builds a joined state for it.
+                if (!IsLocked(locked.Value.Info.SerialNumber) && _instruments.TryRemove(locked))
                 {
+                    locked.Value.Info.State = InstrumentState.Available;
                     // Each instrument whose repository lock has been released gets its engine on a
                     // pool thread, because engine creation blocks.
                     Task.Factory.StartNew(() => {

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text.Json.Nodes;
 using System.Threading;
 using Brimerel.MIP.Platform.ApplicationServices;
 using Brimerel.MIP.Platform.Domain;
@@ -264,10 +266,62 @@ namespace Brimerel.MIP.Tests
                 Thread.Sleep(100);
                 Assert.False(bench.Service.HasEngine("L1"));
 
+                bench.Service.SetGenerateInstrumentCommunicationsLog(true);
                 Repository.Instance.UnlockInstrument("L1");
                 bench.Store.Publisher.Publish(new CheckLockedInstrumentsEvent());
+                bench.Store.Publisher.Publish(new CheckLockedInstrumentsEvent());
                 Bench.Until(() => bench.StateOf("L1") == InstrumentState.Initialized);
-                Assert.True(bench.Creator.GetEngine("L1").IsConnected());
+                var engine = bench.Creator.GetEngine("L1");
+                Assert.True(engine.IsConnected());
+                Assert.True(engine.GenerateCommunicationsLog);
+                Bench.Until(() => bench.Service.IsInstrumentInDB("L1"));
+
+                var statuses = new List<InstrumentProcedureStatus>();
+                bench.Service.InstrumentProcedure += (s, e) => statuses.Add(e.Status);
+                Assert.True(bench.Service.ExecuteInstrumentProcedure("L1", new SimulatedProcedure(InstrumentAsyncProcedures.Shake)));
+                Bench.Until(() => statuses.Count == 2);
+                Assert.True(bench.Service.CloseConnection("L1", true));
+                Assert.Same(engine, bench.Creator.GetEngine("L1"));
+            }
+        }
+
+        [Fact]
+        public void LockWrittenByAnotherProcessIsSeenAndKeptUntilItIsReleased()
+        {
+            using (var bench = new Bench())
+            {
+                bench.Plug("SN1");
+                Action<Action<JsonArray>> otherProcess = edit =>
+                {
+                    var store = JsonNode.Parse(File.ReadAllText(bench.Store.Path));
+                    edit(store["InstrumentLocks"].AsArray());
+                    File.WriteAllText(bench.Store.Path, store.ToJsonString());
+                };
+
+                otherProcess(locks => locks.Add("L1"));
+                bench.Poller.Plug("L1", Bench.Product);
+                Bench.Until(() => bench.StateOf("L1") == InstrumentState.Locked);
+                Assert.True(bench.Service.CloseConnection("SN1", true));
+                Assert.Contains("L1", File.ReadAllText(bench.Store.Path));
+
+                otherProcess(locks => locks.Remove(locks.First(l => (string)l == "L1")));
+                bench.Store.Publisher.Publish(new CheckLockedInstrumentsEvent());
+                Bench.Until(() => bench.StateOf("L1") == InstrumentState.Initialized);
+            }
+        }
+
+        [Fact]
+        public void UnpluggingARemovedInstrumentIsReportedAsALoss()
+        {
+            using (var bench = new Bench())
+            {
+                bench.Plug("SN1");
+                bench.Service.RemoveInstrument("SN1");
+
+                bench.Poller.Pull("SN1");
+
+                Bench.Until(() => bench.UpdatesOf("SN1", InstrumentState.ConnectionLost) == 1);
+                Assert.Empty(bench.Service.AvailableInstruments);
             }
         }
 

@@ -10,8 +10,8 @@ using Brimerel.MIP.Platform.Domain.FileSerialization;
 namespace Brimerel.MIP.Platform.FileStorage
 {
     /// <summary>
-    /// The platform's storage, kept in one JSON store file: read at first use, written after each
-    /// change. A missing file, or a part the file lacks, comes from the fresh store (FreshStore.json
+    /// The platform's storage, kept in one JSON store file: read at first use and again whenever
+    /// another process has changed it, written after each change. A missing file, or a part the file lacks, comes from the fresh store (FreshStore.json
     /// beside the assembly: default application settings and the predefined plate templates). Every
     /// query hands out copies, so a caller's changes reach the store only through its methods.
     /// </summary>
@@ -25,22 +25,17 @@ namespace Brimerel.MIP.Platform.FileStorage
 
         private readonly string _path;
 
-        private readonly StoreData _data;
+        private StoreData _data;
+
+        /// <summary>
+        /// The file's write time and length when this process last read or wrote it.
+        /// </summary>
+        private (DateTime, long) _seen;
 
         private Repository(string path)
         {
             _path = path;
-            var store = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "FreshStore.json"))).AsObject();
-            if (File.Exists(path))
-            {
-                // What the file holds replaces the fresh store's part of the same name.
-                foreach (var part in JsonNode.Parse(File.ReadAllText(path)).AsObject().ToList())
-                {
-                    store[part.Key] = part.Value?.DeepClone();
-                }
-            }
-
-            _data = store.Deserialize<StoreData>();
+            Load();
         }
 
         /// <summary>
@@ -534,10 +529,44 @@ namespace Brimerel.MIP.Platform.FileStorage
             return defaults;
         }
 
+        private void Load()
+        {
+            var store = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "FreshStore.json"))).AsObject();
+            if (File.Exists(_path))
+            {
+                // What the file holds replaces the fresh store's part of the same name.
+                foreach (var part in JsonNode.Parse(File.ReadAllText(_path)).AsObject().ToList())
+                {
+                    store[part.Key] = part.Value?.DeepClone();
+                }
+            }
+
+            _data = store.Deserialize<StoreData>();
+            _seen = Stamp();
+        }
+
+        private (DateTime, long) Stamp()
+        {
+            var file = new FileInfo(_path);
+            return (file.LastWriteTimeUtc, file.Exists ? file.Length : -1);
+        }
+
+        /// <summary>
+        /// Reads the file again when another process has changed it since this one last read or wrote it.
+        /// </summary>
+        private void LoadWhenChanged()
+        {
+            if (Stamp() != _seen)
+            {
+                Load();
+            }
+        }
+
         private T Read<T>(Func<StoreData, T> query)
         {
             lock (_sync)
             {
+                LoadWhenChanged();
                 return Copy(query(_data));
             }
         }
@@ -546,10 +575,12 @@ namespace Brimerel.MIP.Platform.FileStorage
         {
             lock (_sync)
             {
+                LoadWhenChanged();
                 var result = change(_data);
                 var folder = Path.GetDirectoryName(Path.GetFullPath(_path));
                 Directory.CreateDirectory(folder);
                 File.WriteAllText(_path, JsonSerializer.Serialize(_data));
+                _seen = Stamp();
                 return result;
             }
         }
