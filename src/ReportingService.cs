@@ -2020,13 +2020,14 @@ namespace Brimerel.MIP.Platform.ApplicationServices
         private DateTime FormatGoDate(string godate, int dateFormat)
         {
             DateTime result;
-            string ampm = string.Empty;
+            string format = GoFormats[dateFormat];
             if (this.Is12Clock(godate))
             {
-                ampm = " tt";
+                // A 12-hour time has its hour as "hh", then AM or PM.
+                format = format.Replace("HH", "hh") + " tt";
             }
 
-            if (DateTime.TryParseExact(godate, GoFormats[dateFormat] + ampm, CultureInfo.InvariantCulture,
+            if (DateTime.TryParseExact(godate, format, CultureInfo.InvariantCulture,
                 DateTimeStyles.None,
                 out result))
             {
@@ -2048,7 +2049,8 @@ namespace Brimerel.MIP.Platform.ApplicationServices
             RIPEMD160 ripemd160 = RIPEMD160.Create();
             DirectoryInfo di = new DirectoryInfo(path);
 
-            foreach (var file in di.GetFiles("x*"))
+            // In name order (ordinal), as the content reader reads the files.
+            foreach (var file in di.GetFiles("x*").OrderBy(f => f.Name, StringComparer.Ordinal))
             {
                 var headerStream = file.Open(FileMode.Open);
                 headerStream.Position = 0;
@@ -2068,7 +2070,8 @@ namespace Brimerel.MIP.Platform.ApplicationServices
             RIPEMD160 ripemd160 = RIPEMD160.Create();
             DirectoryInfo di = new DirectoryInfo(path);
 
-            foreach (var file in di.GetFiles("x*"))
+            // In name order (ordinal), as the content reader reads the files.
+            foreach (var file in di.GetFiles("x*").OrderBy(f => f.Name, StringComparer.Ordinal))
             {
                 var headerStream = file.Open(FileMode.Open);
                 headerStream.Position = 0;

@@ -31,7 +31,8 @@ namespace Brimerel.MIP.Tests
 
         /// <summary>
         /// A GO export of a 96-well plate: an endpoint at 450 and 620 nm over all wells (well B3 at
-        /// 620 nm over range), or a spectrum of 400-410 nm by 5 nm over wells A1, B1 and A2.
+        /// 620 nm over range), run from 02:15 to 02:20 PM, or a spectrum of 400-410 nm by 5 nm over
+        /// wells A1, B1 and A2, run from 10:00 to 10:05.
         /// </summary>
         public static string Go(bool spectrum, string plaRow = GoPlaRow)
         {
@@ -43,7 +44,7 @@ namespace Brimerel.MIP.Tests
                 Row("Wavelength 1", spectrum ? "400" : "450"), Row("Wavelength 2", spectrum ? "410" : "620"),
                 Row("Wavelength 3", spectrum ? "5" : string.Empty), "", "", "", "", "", "",
                 Row("Instrument", "Plate Reader 1.0.40"), Row("Serial number", "1510-0042"),
-                Row("Start", "2026-12-13 10:00:00"), Row("End", "2026-12-13 10:05:00"),
+                Row("Start", spectrum ? "2026-12-13 10:00:00" : "2026-12-13 02:15:00 PM"), Row("End", spectrum ? "2026-12-13 10:05:00" : "2026-12-13 02:20:00 PM"),
                 Row("Temperature", "25,1"), Row("Safe temperature", "< 30"), ""
             };
             if (spectrum)
@@ -124,23 +125,28 @@ namespace Brimerel.MIP.Tests
 
         /// <summary>
         /// A native export in the current form: header h0 with the items and the content hash,
-        /// content x0; tamper changes the content after it was hashed.
+        /// a content file x0, x1… per session (x0 with the audit trails, signatures and users);
+        /// tamper changes x0 after it was hashed.
         /// </summary>
         public static void NativeCurrent(string path, ExportContent content, int versionMajor = 1, bool tamper = false)
         {
-            var bytes = Xml(content);
+            var files = content.Sessions.Select((s, i) => Xml(i > 0 ? new ExportContent { Sessions = { s } }
+                : new ExportContent { Sessions = { s }, AuditTrailSessions = content.AuditTrailSessions, SessionSignatures = content.SessionSignatures, Users = content.Users })).ToList();
             using (var ripemd = RIPEMD160.Create())
             {
                 var header = new ExportFileInfoNew
                 {
                     FileVersionMajor = versionMajor,
                     ImportItems = content.Sessions.Select(s => new ImportItem { Id = s.Id, Name = s.Name, ProductId = s.ProductId }).ToList(),
-                    HashString = Convert.ToBase64String(ripemd.ComputeHash(ripemd.ComputeHash(bytes)))
+                    HashString = Convert.ToBase64String(ripemd.ComputeHash(files.SelectMany(f => ripemd.ComputeHash(f)).ToArray()))
                 };
                 using (var archive = ZipFile.Open(path, ZipArchiveMode.Create))
                 {
                     Entry(archive, "h0", Xml(header));
-                    Entry(archive, "x0", tamper ? bytes.Concat(new[] { (byte)' ' }).ToArray() : bytes);
+                    for (var i = 0; i < files.Count; i++)
+                    {
+                        Entry(archive, "x" + i, tamper && i == 0 ? files[i].Concat(new[] { (byte)' ' }).ToArray() : files[i]);
+                    }
                 }
             }
         }

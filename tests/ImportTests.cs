@@ -61,6 +61,7 @@ namespace Brimerel.MIP.Tests
             Assert.Equal(1, step.MeasurementMode);
             Assert.Equal(new[] { "25.1", "< 30" }, session.ExecutionLogs.Where(l => l.MessageType == (int)SessionAuditTrailMessage.TEMPERATURE_READ).Select(l => l.Message));
             Assert.Equal(5, session.ExecutionLogs.Count);
+            Assert.Equal(new DateTime(2026, 12, 13, 14, 15, 0), session.ExecutionStart.Value.ToLocalTime());
             Assert.Equal(TimeSpan.FromMinutes(5), session.ExecutionEnd - session.ExecutionStart);
 
             Assert.Equal(192, session.Results.Count);
@@ -92,6 +93,7 @@ namespace Brimerel.MIP.Tests
             var session = ImportOne(Service(store), store, path, ImportFileType.GoExport);
 
             var step = Assert.IsType<MeasurementStep>(Assert.Single(session.Protocol.ProtocolSteps));
+            Assert.Equal(new DateTime(2026, 12, 13, 10, 0, 0), session.ExecutionStart.Value.ToLocalTime());
             Assert.Equal((2, 400, 410, 5), (step.MeasurementType, step.StartWavelength, step.EndWavelength, step.WavelengthStep));
             Assert.Equal(new[] { 400, 405, 410 }, session.Results.GroupBy(r => r.ExcitationWavelength).Select(g => g.Key));
             Assert.All(session.Results.GroupBy(r => r.ExcitationWavelength), g =>
@@ -190,8 +192,10 @@ namespace Brimerel.MIP.Tests
             Assert.All(items, i => Assert.True(i.CanImport && i.Validated && i.IsLegacy == legacy));
             var importPath = legacy ? (type == ImportFileType.SkanItCloud ? Path.GetDirectoryName(path) : path) : items[0].FilePath;
 
-            var session = Assert.Single(service.Import(store.User, importPath, items.Take(1), type));
-            Assert.Equal(("Native run", SessionState.ReadOnly), (session.Name, session.State));
+            var sessions = service.Import(store.User, importPath, items, type).ToList();
+            Assert.Equal(new[] { "Native run", "Other run" }, sessions.Select(s => s.Name));
+            var session = sessions[0];
+            Assert.Equal(SessionState.ReadOnly, session.State);
             Assert.NotEqual(content.Sessions[0].Id, session.Id);
             Assert.Equal(new[] { "start", "end" }, session.ExecutionLogs.Select(l => l.Message));
             Assert.Equal(type == ImportFileType.Native, File.Exists(path));
