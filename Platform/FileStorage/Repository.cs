@@ -11,8 +11,9 @@ namespace Brimerel.MIP.Platform.FileStorage
 {
     /// <summary>
     /// The platform's storage, kept in one JSON store file: read at first use and again whenever
-    /// another process has changed it, written after each change. A missing file, or a part the file lacks, comes from the fresh store (FreshStore.json
-    /// beside the assembly: default application settings and the predefined plate templates). Every
+    /// another process has changed it, written after each change. A missing file, or a part the
+    /// file lacks, comes from the fresh store (FreshStore.json beside the assembly: default
+    /// application settings, the predefined plate templates and one privilege per activity). Every
     /// query hands out copies, so a caller's changes reach the store only through its methods.
     /// </summary>
     public class Repository
