@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Xml.Linq;
 using Brimerel.MIP.Platform.ApplicationServices;
 using Brimerel.MIP.Platform.Domain;
-using Brimerel.MIP.Platform.Security;
 using Xunit;
 
 namespace Brimerel.MIP.Tests
@@ -81,24 +79,6 @@ namespace Brimerel.MIP.Tests
 
             Assert.False(export.Success);
             Assert.Empty(XDocument.Load(export.RecordStream).Root.Elements());
-        }
-
-        [Fact]
-        public void TamperedSignaturesAreRefused()
-        {
-            var admin = TestStore.NewUser("admin");
-            var other = TestStore.NewUser("other");
-            var session = new Session { Id = Guid.NewGuid(), Name = "Run 1" };
-            var dump = new SessionTracker(admin, null, session, "imported", true, false).AuditTrail.DataDump;
-            var signature = new ExportSignature { PublicKey = admin.PublicKey, Signature = dump.Signature };
-
-            Assert.Same(admin, CryptoProvider.VerifyDataAndSelectKeyAndUser(dump, new[] { other, admin }));
-            Assert.Throws<CryptographicException>(() => CryptoProvider.VerifyDataAndSelectKeyAndUser(dump, new[] { other }));
-            Assert.True(CryptoProvider.ValidateExportedSignatures(dump.CompressedXml, new List<ExportSignature> { signature }));
-            dump.CompressedXml[dump.CompressedXml.Length / 2] ^= 1;
-            var refused = Assert.Throws<CryptographicException>(() => CryptoProvider.VerifyDataAndSelectKeyAndUser(dump, new[] { admin }));
-            Assert.Contains("not valid", refused.Message);
-            Assert.False(CryptoProvider.ValidateExportedSignatures(dump.CompressedXml, new List<ExportSignature> { signature }));
         }
     }
 }

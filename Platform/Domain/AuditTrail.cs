@@ -140,7 +140,7 @@ namespace Brimerel.MIP.Platform.Domain
         /// </summary>
         internal static void WriteAttribute(XmlWriter writer, string name, string value)
         {
-            if (!string.IsNullOrEmpty(name) && value != null)
+            if (value != null)
             {
                 writer.WriteAttributeString(name, value);
             }

@@ -90,29 +90,7 @@ namespace Brimerel.MIP.Platform.Domain
             step.Parent = parent;
             var anchor = previous ?? parent;
             var index = anchor == null ? -1 : ProtocolSteps.IndexOf(anchor);
-            if (previous != null && index >= 0)
-            {
-                // after the previous step and the steps under it
-                while (index + 1 < ProtocolSteps.Count && IsUnder(ProtocolSteps[index + 1], previous))
-                {
-                    index++;
-                }
-            }
-
             ProtocolSteps.Insert(index + 1, step);
-        }
-
-        private static bool IsUnder(Step step, Step ancestor)
-        {
-            for (var p = step.Parent; p != null; p = p.Parent)
-            {
-                if (p == ancestor)
-                {
-                    return true;
-                }
-            }
-
-            return false;
         }
     }
 

@@ -20,11 +20,6 @@ namespace Brimerel.MIP.Platform.Security
         /// </summary>
         public static void AddSignatures(DataDump dataDump, User user)
         {
-            if (string.IsNullOrEmpty(user.PrivateKey))
-            {
-                throw new CryptographicException(string.Format("User ({0}) has no private key to sign the audit record with", user.Name));
-            }
-
             using (var rsa = RSA.Create())
             {
                 rsa.ImportPkcs8PrivateKey(Convert.FromBase64String(user.PrivateKey), out _);
