@@ -64,18 +64,39 @@ namespace Brimerel.MIP.Platform.ApplicationServices
         /// </summary>
         bool TryReleaseSession(string path);
 
+        /// <summary>
+        /// The plug-in's manager of plate layouts.
+        /// </summary>
         ILayoutManager GetLayoutManager();
 
+        /// <summary>
+        /// The plug-in's rules for the steps of the session.
+        /// </summary>
         IProtocolRules GetProtocolRules(Session session);
 
+        /// <summary>
+        /// The plug-in's manager of the protocol's steps under the rules.
+        /// </summary>
         IStepManager GetProtocolManager(Protocol protocol, IProtocolRules rules);
 
+        /// <summary>
+        /// The plug-in's rules for the results of the session.
+        /// </summary>
         IResultRules GetResultRules(Session session);
 
+        /// <summary>
+        /// The plug-in's manager of the protocol's results under the rules.
+        /// </summary>
         IResultManager GetResultManager(Protocol protocol, IResultRules rules);
 
+        /// <summary>
+        /// Restores the references between the parts of the session.
+        /// </summary>
         void FixReferences(Session session);
 
+        /// <summary>
+        /// Disables or enables the session's results of the ids.
+        /// </summary>
         bool SetResultDisable(Session session, List<Guid> resultId, bool disabled);
     }
 }

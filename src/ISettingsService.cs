@@ -8,6 +8,9 @@ namespace Brimerel.MIP.Platform.ApplicationServices
     /// </summary>
     public interface ISettingsService : IApplicationService
     {
+        /// <summary>
+        /// The plate template with the given id.
+        /// </summary>
         PlateTemplate GetPlateTemplate(Guid templateId);
     }
 }
