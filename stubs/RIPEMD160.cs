@@ -4,6 +4,9 @@ using Org.BouncyCastle.Crypto.Digests;
 
 namespace System.Security.Cryptography
 {
+    /// <summary>
+    /// RIPEMD-160 hash, computed by BouncyCastle's digest.
+    /// </summary>
     public abstract class RIPEMD160 : HashAlgorithm
     {
         protected RIPEMD160()

@@ -6,6 +6,9 @@ using Brimerel.MIP.Platform.SharedComponents;
 
 namespace Brimerel.MIP.Stubs
 {
+    /// <summary>
+    /// Authorization of the signed-in user, with the rights that MIPAuthorization gives.
+    /// </summary>
     public class SignedInAuthorization : IAuthorization
     {
         private readonly User _user;

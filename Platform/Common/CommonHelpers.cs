@@ -6,6 +6,9 @@ using System.Linq;
 
 namespace Brimerel.MIP.Platform.Common
 {
+    /// <summary>
+    /// Helpers for files, streams and the platform's file version.
+    /// </summary>
     public static class CommonHelpers
     {
         /// <summary>

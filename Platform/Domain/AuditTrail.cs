@@ -13,6 +13,9 @@ using Brimerel.MIP.Platform.Security;
 
 namespace Brimerel.MIP.Platform.Domain
 {
+    /// <summary>
+    /// What an audited change did.
+    /// </summary>
     public enum AuditTrailActionType
     {
         Create,
@@ -21,6 +24,9 @@ namespace Brimerel.MIP.Platform.Domain
         Import
     }
 
+    /// <summary>
+    /// Kind of an audit record asked for.
+    /// </summary>
     public enum AuditTrailRecordType
     {
         Login,
@@ -212,6 +218,9 @@ namespace Brimerel.MIP.Platform.Domain
     /// </summary>
     public class AuditTrailXmlDocument
     {
+        /// <summary>
+        /// Groups that the records of settings changes are filed under.
+        /// </summary>
         public enum RecordGroup
         {
             Security,
@@ -378,11 +387,17 @@ namespace Brimerel.MIP.Platform.Domain
         public byte[] Signature { get; set; }
     }
 
+    /// <summary>
+    /// Data dump of a settings audit record.
+    /// </summary>
     public class AuditTrailSettingsDataDump : DataDump
     {
         public Guid AuditTrailSettingsId { get; set; }
     }
 
+    /// <summary>
+    /// Data dump of an application-setting audit record.
+    /// </summary>
     public class AuditTrailApplicationSettingsDataDump : DataDump
     {
         [System.Text.Json.Serialization.JsonIgnore]
@@ -390,6 +405,9 @@ namespace Brimerel.MIP.Platform.Domain
         public AuditTrailApplicationSetting AuditTrail { get; set; }
     }
 
+    /// <summary>
+    /// Audit record of a login attempt.
+    /// </summary>
     public class AuditTrailLogin : Entity
     {
         public Guid UserId { get; set; }
@@ -403,6 +421,9 @@ namespace Brimerel.MIP.Platform.Domain
         public bool Success { get; set; }
     }
 
+    /// <summary>
+    /// Audit record of a change of a user, group, plate template, adapter, k-factor or curve.
+    /// </summary>
     public class AuditTrailSettings : Entity
     {
         public Guid UserId { get; set; }
@@ -433,6 +454,9 @@ namespace Brimerel.MIP.Platform.Domain
         }
     }
 
+    /// <summary>
+    /// Audit record of a change of one application setting.
+    /// </summary>
     public class AuditTrailApplicationSetting : Entity
     {
         public Guid UserId { get; set; }
@@ -448,6 +472,9 @@ namespace Brimerel.MIP.Platform.Domain
         public AuditTrailApplicationSettingsDataDump DataDump { get; set; }
     }
 
+    /// <summary>
+    /// Audit record of a change of a session.
+    /// </summary>
     public class AuditTrailSession : Entity
     {
         public Guid SessionId { get; set; }
@@ -469,6 +496,9 @@ namespace Brimerel.MIP.Platform.Domain
         public DataDump DataDump { get; set; }
     }
 
+    /// <summary>
+    /// A user's signature of a session.
+    /// </summary>
     public class SessionSignature : Entity
     {
         public Guid SessionId { get; set; }
@@ -492,6 +522,9 @@ namespace Brimerel.MIP.Platform.Domain
         public List<AuditTrailApplicationSetting> ApplicationSettings { get; set; } = new List<AuditTrailApplicationSetting>();
     }
 
+    /// <summary>
+    /// An XML export of audit records; Success is false when it holds none.
+    /// </summary>
     public class XmlRecordModel
     {
         public Stream RecordStream { get; set; }

@@ -128,11 +128,17 @@ namespace Brimerel.MIP.Platform.Domain
         Guid GetCurrentStepId();
     }
 
+    /// <summary>
+    /// A procedure that an instrument runs outside a session.
+    /// </summary>
     public interface IInstrumentProcedure
     {
         InstrumentAsyncProcedures Procedure { get; }
     }
 
+    /// <summary>
+    /// A response of an instrument.
+    /// </summary>
     public interface IResponse
     {
         CommandType CommandType { get; }
@@ -152,6 +158,9 @@ namespace Brimerel.MIP.Platform.Domain
         IRunLogData RunLogData { get; }
     }
 
+    /// <summary>
+    /// An entry of an instrument's run log.
+    /// </summary>
     public interface IRunLogData
     {
         DateTime Time { get; }
@@ -167,11 +176,17 @@ namespace Brimerel.MIP.Platform.Domain
         string Message { get; }
     }
 
+    /// <summary>
+    /// How a run is aborted.
+    /// </summary>
     public enum AbortType
     {
         AbortNowNoActions
     }
 
+    /// <summary>
+    /// The command that a response answers.
+    /// </summary>
     public enum CommandType
     {
         None,
@@ -180,6 +195,9 @@ namespace Brimerel.MIP.Platform.Domain
         Measure
     }
 
+    /// <summary>
+    /// Kind of a run-log entry.
+    /// </summary>
     public enum MessageType
     {
         Info,
@@ -187,6 +205,9 @@ namespace Brimerel.MIP.Platform.Domain
         Error
     }
 
+    /// <summary>
+    /// Whether the application supports an instrument, as its handshake finds.
+    /// </summary>
     public enum InstrumentCompatibility
     {
         NotSupported = 0,
@@ -194,6 +215,9 @@ namespace Brimerel.MIP.Platform.Domain
         FullyCompatible = Supported
     }
 
+    /// <summary>
+    /// Kind of a communication message of an engine.
+    /// </summary>
     public enum CommunicationMessageType
     {
         HandshakeFail,
@@ -204,6 +228,9 @@ namespace Brimerel.MIP.Platform.Domain
         FirmwareUpdate
     }
 
+    /// <summary>
+    /// Progress of an instrument procedure.
+    /// </summary>
     public enum InstrumentProcedureStatus
     {
         Starting,
@@ -212,12 +239,18 @@ namespace Brimerel.MIP.Platform.Domain
         Aborted
     }
 
+    /// <summary>
+    /// The procedures that an instrument runs outside a session.
+    /// </summary>
     public enum InstrumentAsyncProcedures
     {
         Abort,
         Shake
     }
 
+    /// <summary>
+    /// Outcome of the handshake with an instrument.
+    /// </summary>
     public class HandshakeDoneEventArgs : EventArgs
     {
         public bool Success { get; set; }
@@ -233,6 +266,9 @@ namespace Brimerel.MIP.Platform.Domain
         public int ErrorCode { get; set; }
     }
 
+    /// <summary>
+    /// A communication message, mostly an error, from an instrument's engine.
+    /// </summary>
     public class CommunicationMessageEventArgs : EventArgs
     {
         public string SerialNumber { get; set; }
@@ -250,6 +286,9 @@ namespace Brimerel.MIP.Platform.Domain
         public List<string> StartupChecks { get; set; }
     }
 
+    /// <summary>
+    /// An instrument found, lost or updated.
+    /// </summary>
     public class InstrumentInfoEventArgs : EventArgs
     {
         public InstrumentInfo Instrument { get; set; }
@@ -257,6 +296,9 @@ namespace Brimerel.MIP.Platform.Domain
         public int Info { get; set; }
     }
 
+    /// <summary>
+    /// A new status of an instrument procedure.
+    /// </summary>
     public class InstrumentProcedureEventArgs : EventArgs
     {
         public InstrumentAsyncProcedures Procedure { get; set; }
@@ -264,6 +306,9 @@ namespace Brimerel.MIP.Platform.Domain
         public InstrumentProcedureStatus Status { get; set; }
     }
 
+    /// <summary>
+    /// An instrument whose firmware is older than the minimum required.
+    /// </summary>
     public class FirmwareUpdateRequiredEventArgs : EventArgs
     {
         public string SerialNumber { get; set; }
@@ -273,45 +318,72 @@ namespace Brimerel.MIP.Platform.Domain
         public string MinimumRequiredFwVersion { get; set; }
     }
 
+    /// <summary>
+    /// A response of an instrument.
+    /// </summary>
     public class ResponseEventArgs : EventArgs
     {
         public IResponse Response { get; set; }
     }
 
+    /// <summary>
+    /// A new run-log entry of an instrument.
+    /// </summary>
     public class RunLogEventArgs : EventArgs
     {
         public IRunLogData RunLogData { get; set; }
     }
 
+    /// <summary>
+    /// A run that ended early, with the instrument's response.
+    /// </summary>
     public class SessionAbortedEventArgs : EventArgs
     {
         public IResponse Reponse { get; set; }
     }
 
+    /// <summary>
+    /// A session that has run to its end.
+    /// </summary>
     public class SessionExecutedEventArgs : EventArgs
     {
         public Session Session { get; set; }
     }
 
+    /// <summary>
+    /// An error during a run.
+    /// </summary>
     public class ExecutionErrorEventArgs : EventArgs
     {
         public string ErrorMessage { get; set; }
     }
 
+    /// <summary>
+    /// The instrument asks the user for an action during a run.
+    /// </summary>
     public class UserActionEventArgs : EventArgs
     {
     }
 
+    /// <summary>
+    /// A step of the running session has started.
+    /// </summary>
     public class StepStartedEventArgs : EventArgs
     {
         public Guid StepId { get; set; }
     }
 
+    /// <summary>
+    /// A step of the running session has ended.
+    /// </summary>
     public class StepEndedEventArgs : EventArgs
     {
         public Guid StepId { get; set; }
     }
 
+    /// <summary>
+    /// A loop of the running session has begun its next iteration.
+    /// </summary>
     public class StepIterationChangedEventArgs : EventArgs
     {
     }

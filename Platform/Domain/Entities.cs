@@ -18,6 +18,9 @@ namespace Brimerel.MIP.Platform.Domain
     {
     }
 
+    /// <summary>
+    /// A user of the platform.
+    /// </summary>
     public class User : Entity, IExtendedEntity<User>
     {
         public string Name { get; set; }
@@ -40,6 +43,9 @@ namespace Brimerel.MIP.Platform.Domain
         public string PrivateKey { get; set; }
     }
 
+    /// <summary>
+    /// A group of users and its privileges.
+    /// </summary>
     public class UserGroup : Entity, IExtendedEntity<UserGroup>
     {
         public string Name { get; set; }
@@ -52,6 +58,9 @@ namespace Brimerel.MIP.Platform.Domain
         public List<Privilege> Privileges { get; set; } = new List<Privilege>();
     }
 
+    /// <summary>
+    /// The right to an activity.
+    /// </summary>
     public class Privilege : Entity
     {
         public Activity Activity { get; set; }
@@ -65,11 +74,17 @@ namespace Brimerel.MIP.Platform.Domain
         public Dictionary<string, string> Settings { get; set; } = new Dictionary<string, string>();
     }
 
+    /// <summary>
+    /// What identifies a user who signs in.
+    /// </summary>
     public class UserLoginInfo
     {
         public string Sid { get; set; }
     }
 
+    /// <summary>
+    /// A named k-factor.
+    /// </summary>
     public class KFactor : Entity, IExtendedEntity<KFactor>
     {
         public string Name { get; set; }
@@ -77,18 +92,27 @@ namespace Brimerel.MIP.Platform.Domain
         public double Value { get; set; }
     }
 
+    /// <summary>
+    /// Kind of a curve.
+    /// </summary>
     public enum CurveType
     {
         Standard,
         Reference
     }
 
+    /// <summary>
+    /// Family of measurement technologies.
+    /// </summary>
     public enum MeasurementSuperTechnologyType
     {
         Absorbance,
         Fluorescence
     }
 
+    /// <summary>
+    /// A stored curve of an instrument type.
+    /// </summary>
     public class Curve : Entity, IExtendedEntity<Curve>
     {
         public string Description { get; set; }
@@ -100,12 +124,18 @@ namespace Brimerel.MIP.Platform.Domain
         public Guid InstrumentTypeId { get; set; }
     }
 
+    /// <summary>
+    /// Whether a plate template is predefined or the user's.
+    /// </summary>
     public enum PlateTemplateType
     {
         Predefined,
         UserDefined
     }
 
+    /// <summary>
+    /// The form of a plate: its wells across and down.
+    /// </summary>
     public class PlateTemplate : Entity, IExtendedEntity<PlateTemplate>
     {
         public string Name { get; set; }
@@ -117,6 +147,9 @@ namespace Brimerel.MIP.Platform.Domain
         public int WellCountY { get; set; }
     }
 
+    /// <summary>
+    /// A plate adapter and the plate templates it takes.
+    /// </summary>
     public class PlateAdapter : Entity, IExtendedEntity<PlateAdapter>
     {
         public string Name { get; set; }

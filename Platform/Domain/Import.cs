@@ -6,6 +6,9 @@ using System.Xml.Serialization;
 
 namespace Brimerel.MIP.Platform.Domain
 {
+    /// <summary>
+    /// Kind of an export file to import.
+    /// </summary>
     public enum ImportFileType
     {
         Native,
@@ -105,6 +108,9 @@ namespace Brimerel.MIP.Platform.Domain
         ISessionsRoot GetImportedSessionsNew(List<ImportItem> items, string path, IDomainTypeCatalog catalog);
     }
 
+    /// <summary>
+    /// Creates the providers that imports use, such as the IXmlProvider.
+    /// </summary>
     public interface IReportingProviderCreator
     {
         T Create<T>();
@@ -118,6 +124,9 @@ namespace Brimerel.MIP.Platform.Domain
         T GetExportedValue<T>();
     }
 
+    /// <summary>
+    /// Creates the service container of a product's plug-in.
+    /// </summary>
     public interface IContainerCreator
     {
         IEnumerable<string> SupportedProductIds { get; }

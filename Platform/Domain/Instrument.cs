@@ -3,6 +3,9 @@ using System.Collections.Generic;
 
 namespace Brimerel.MIP.Platform.Domain
 {
+    /// <summary>
+    /// Product ids of the instrument types.
+    /// </summary>
     public enum ProductId : short
     {
         MultiskanGoHid = 101,
@@ -10,6 +13,9 @@ namespace Brimerel.MIP.Platform.Domain
         MultiskanSkyUsb = 202
     }
 
+    /// <summary>
+    /// A type of instrument, as listed in InstrumentTypes.json.
+    /// </summary>
     public class InstrumentType : Entity
     {
         public string Name { get; set; }
@@ -19,6 +25,9 @@ namespace Brimerel.MIP.Platform.Domain
         public short ProductId { get; set; }
     }
 
+    /// <summary>
+    /// Kind of an instrument module.
+    /// </summary>
     public enum InstrumentModuleType
     {
         Filters,
@@ -27,6 +36,9 @@ namespace Brimerel.MIP.Platform.Domain
         Incubator
     }
 
+    /// <summary>
+    /// Measurement technologies of a module.
+    /// </summary>
     [Flags]
     public enum MeasurementTechnologyTypes
     {
@@ -34,6 +46,9 @@ namespace Brimerel.MIP.Platform.Domain
         FilterBased = 1
     }
 
+    /// <summary>
+    /// Measurement methods of a module.
+    /// </summary>
     [Flags]
     public enum MeasurementMethods
     {
@@ -41,6 +56,9 @@ namespace Brimerel.MIP.Platform.Domain
         Absorbance = 1
     }
 
+    /// <summary>
+    /// A module of an instrument and what it measures with.
+    /// </summary>
     public class InstrumentModule : Entity
     {
         public InstrumentModuleType InstrumentModuleType { get; set; }
@@ -50,11 +68,17 @@ namespace Brimerel.MIP.Platform.Domain
         public MeasurementMethods MeasurementMethods { get; set; }
     }
 
+    /// <summary>
+    /// Power-save mode of an instrument.
+    /// </summary>
     public enum PowerSaveMode
     {
         None
     }
 
+    /// <summary>
+    /// Power-save settings of an instrument.
+    /// </summary>
     public class PowerSave
     {
         public PowerSaveMode Mode { get; set; }
@@ -62,6 +86,9 @@ namespace Brimerel.MIP.Platform.Domain
         public int UiDelay { get; set; }
     }
 
+    /// <summary>
+    /// Further settings of an instrument.
+    /// </summary>
     public class ExtraInstrumentSettings
     {
         public PowerSave PowerSave { get; set; }
@@ -102,6 +129,9 @@ namespace Brimerel.MIP.Platform.Domain
         }
     }
 
+    /// <summary>
+    /// State of a detected instrument.
+    /// </summary>
     public enum InstrumentState
     {
         Initializing,

@@ -45,6 +45,9 @@ namespace Brimerel.MIP.Platform.Domain
         }
     }
 
+    /// <summary>
+    /// Level of a log entry.
+    /// </summary>
     public enum LogLevel
     {
         Debug,
@@ -69,6 +72,9 @@ namespace Brimerel.MIP.Platform.Domain
         ChangeUserRights
     }
 
+    /// <summary>
+    /// Edition of the application.
+    /// </summary>
     public enum ApplicationVersion
     {
         Professional,
@@ -109,13 +115,67 @@ namespace Brimerel.MIP.Platform.Domain
     }
 
     // Declared for the signatures of base methods that plug-ins override.
-    public interface IProtocolRules { }
-    public interface IResultRules { }
-    public interface IStepManager { }
-    public interface IResultManager { }
-    public interface ILayoutManager { }
-    public interface IDomainStepCreator { }
-    public interface IUserActionPackage { }
-    public interface IDomainTypeCatalog { }
-    public class RetValSessionBoolString { }
+
+    /// <summary>
+    /// The plug-in's rules for the steps of a protocol.
+    /// </summary>
+    public interface IProtocolRules
+    {
+    }
+
+    /// <summary>
+    /// The plug-in's rules for the results of a session.
+    /// </summary>
+    public interface IResultRules
+    {
+    }
+
+    /// <summary>
+    /// Manages the steps of a protocol (implemented by the instrument plug-ins).
+    /// </summary>
+    public interface IStepManager
+    {
+    }
+
+    /// <summary>
+    /// Manages the results of a protocol (implemented by the instrument plug-ins).
+    /// </summary>
+    public interface IResultManager
+    {
+    }
+
+    /// <summary>
+    /// Manages plate layouts (implemented by the instrument plug-ins).
+    /// </summary>
+    public interface ILayoutManager
+    {
+    }
+
+    /// <summary>
+    /// Creates the steps of a protocol (implemented by the instrument plug-ins).
+    /// </summary>
+    public interface IDomainStepCreator
+    {
+    }
+
+    /// <summary>
+    /// The user's answer to an action that the instrument asks for.
+    /// </summary>
+    public interface IUserActionPackage
+    {
+    }
+
+    /// <summary>
+    /// The domain types that imported session content may hold.
+    /// </summary>
+    public interface IDomainTypeCatalog
+    {
+    }
+
+    /// <summary>
+    /// What saving a session returns.
+    /// </summary>
+    public class RetValSessionBoolString
+    {
+    }
 }

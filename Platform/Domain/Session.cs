@@ -4,6 +4,9 @@ using System.Linq;
 
 namespace Brimerel.MIP.Platform.Domain
 {
+    /// <summary>
+    /// State flags of a session.
+    /// </summary>
     [Flags]
     public enum SessionState
     {
@@ -14,6 +17,9 @@ namespace Brimerel.MIP.Platform.Domain
         Modified = 8
     }
 
+    /// <summary>
+    /// Message types of a session's run-log entries.
+    /// </summary>
     public enum SessionAuditTrailMessage
     {
         SESSION_IMPORTED,
@@ -94,15 +100,24 @@ namespace Brimerel.MIP.Platform.Domain
         }
     }
 
+    /// <summary>
+    /// A step of a protocol.
+    /// </summary>
     public class Step : Entity
     {
         public Step Parent { get; set; }
     }
 
+    /// <summary>
+    /// Base of the steps that the plug-ins create.
+    /// </summary>
     public class ProtocolStep : Step
     {
     }
 
+    /// <summary>
+    /// The plates and sample groups of a session.
+    /// </summary>
     public class PlateLayout : Entity
     {
         public List<Plate> Plates { get; set; } = new List<Plate>();
@@ -112,6 +127,9 @@ namespace Brimerel.MIP.Platform.Domain
         public PlateTemplate DefaultPlateTemplate { get; set; }
     }
 
+    /// <summary>
+    /// A plate of a session's layout, with its wells.
+    /// </summary>
     public class Plate : Entity
     {
         public int PlateNumber { get; set; }
@@ -128,6 +146,9 @@ namespace Brimerel.MIP.Platform.Domain
         }
     }
 
+    /// <summary>
+    /// A well of a plate.
+    /// </summary>
     public class Well : Entity
     {
         public ushort WellLocationX { get; set; }
@@ -151,11 +172,17 @@ namespace Brimerel.MIP.Platform.Domain
         public int Y { get; }
     }
 
+    /// <summary>
+    /// A named group of samples of a plate layout.
+    /// </summary>
     public class SampleGroup : Entity
     {
         public string Name { get; set; }
     }
 
+    /// <summary>
+    /// One measured value of a well in a step.
+    /// </summary>
     public class Result : Entity
     {
         public ulong ResultIndex { get; set; }
