@@ -607,7 +607,8 @@ namespace Brimerel.MIP.Platform.ApplicationServices
             foreach (var locked in _instruments.Where(e => e.Value.Info.State == InstrumentState.Locked))
             {
                 // The placeholder has none of this service's handlers, so it is taken out (only while
-                // it is still there) and CreateEngineForNewInstrument builds a joined state for it.
+                // it is still there) and CreateEngineForNewInstrument builds a joined state for it;
+                // its info is no longer Locked, so a later check does not take that state out.
                 if (!IsLocked(locked.Value.Info.SerialNumber) && _instruments.TryRemove(locked))
                 {
                     locked.Value.Info.State = InstrumentState.Available;
