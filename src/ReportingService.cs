@@ -275,7 +275,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                 return null;
             }
 
-            if (isDdeVersion && (infoObject.Signatures != null))
+            if (isDdeVersion)
             {
                 var signatureBufferLength = ((int) xmlStream.Length - 4 - headerSize);
                 var signBuffer = new byte[signatureBufferLength];
@@ -542,6 +542,13 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                 item.FilePath = extractedContentPath;
             }
 
+            // In DDE the header's signatures must verify the content files, taken in the order they are hashed.
+            if (isDdeVersion && !CryptoProvider.ValidateExportedSignatures(CommonHelpers.Combine(new DirectoryInfo(extractedContentPath).GetFiles("x*")
+                    .OrderBy(f => f.Name, StringComparer.Ordinal).Select(f => File.ReadAllBytes(f.FullName)).ToList()), info.Signatures))
+            {
+                return false;
+            }
+
             return info.HashString.Equals(hashStr);
         }
 
@@ -614,6 +621,8 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                 var tempBuf = new byte[originalStream.Length];
                 originalStream.Read(tempBuf, 0, (int) originalStream.Length);
                 originalMemoryStream.Write(tempBuf, 0, (int) originalStream.Length);
+                // The content is in memory now, so the file is not kept open while it is read.
+                originalStream.Close();
                 originalMemoryStream.Position = 0;
                 decompressStream = CompressionMethods.DecompressStream(originalMemoryStream);
             }
@@ -683,7 +692,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                     foreach (var auditTrailSession in resultSet.AuditTrailSessions.Where(s => s.SessionId.Equals(session.Id)).ToList())
                     {
                         var usr = resultSet.Users.Where(u => u.Id == auditTrailSession.UserId);
-                        if (usr == null)
+                        if (!usr.Any())
                         {
                             throw new Exception("Not valid user found for DDE import");
                         }
@@ -704,7 +713,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                     foreach (var signature in resultSet.SessionSignatures.Where(s => s.SessionId.Equals(session.Id)).ToList())
                     {
                         var usr = resultSet.Users.Where(u => u.Id == signature.UserId);
-                        if (usr == null)
+                        if (!usr.Any())
                         {
                             throw new Exception("Not valid user found for DDE import");
                         }
@@ -1099,7 +1108,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                                 {
                                     
                                     var parts  = instrumentTimeAsStr.Split( new []{' '}, StringSplitOptions.RemoveEmptyEntries);
-                                    if (!string.IsNullOrWhiteSpace(parts[0]) && !string.IsNullOrWhiteSpace(parts[1]))
+                                    if (parts.Length > 1 && !string.IsNullOrWhiteSpace(parts[0]) && !string.IsNullOrWhiteSpace(parts[1]))
                                     {
                                         model = string.Format("{0} {1} {2}", parts[0], parts[1], serialNumber);
                                     }
@@ -1813,9 +1822,9 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                                 session.Protocol.AddStep(protocols[0],null,shakeStep);
                             }
 
-                            if (protocols.Count() > 1)
+                            for (int i = 1; i < protocols.Count(); i++)
                             {
-                                session.Protocol.AddStep(protocols[1], null, protocols[0]);
+                                session.Protocol.AddStep(protocols[i], null, protocols[i - 1]);
                             }
 
                             break;

@@ -10,6 +10,7 @@ using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
 using Brimerel.MIP.Platform.Domain;
+using Brimerel.MIP.Platform.Security;
 using Brimerel.MIP.Stubs;
 
 namespace Brimerel.MIP.Tests
@@ -126,9 +127,9 @@ namespace Brimerel.MIP.Tests
         /// <summary>
         /// A native export in the current form: header h0 with the items and the content hash,
         /// a content file x0, x1… per session (x0 with the audit trails, signatures and users);
-        /// tamper changes x0 after it was hashed.
+        /// tamper changes x0 after it was hashed; a signer signs the content files in name order.
         /// </summary>
-        public static void NativeCurrent(string path, ExportContent content, int versionMajor = 1, bool tamper = false)
+        public static void NativeCurrent(string path, ExportContent content, int versionMajor = 1, bool tamper = false, User signer = null)
         {
             var files = content.Sessions.Select((s, i) => Xml(i > 0 ? new ExportContent { Sessions = { s } }
                 : new ExportContent { Sessions = { s }, AuditTrailSessions = content.AuditTrailSessions, SessionSignatures = content.SessionSignatures, Users = content.Users })).ToList();
@@ -138,7 +139,8 @@ namespace Brimerel.MIP.Tests
                 {
                     FileVersionMajor = versionMajor,
                     ImportItems = content.Sessions.Select(s => new ImportItem { Id = s.Id, Name = s.Name, ProductId = s.ProductId }).ToList(),
-                    HashString = Convert.ToBase64String(ripemd.ComputeHash(files.SelectMany(f => ripemd.ComputeHash(f)).ToArray()))
+                    HashString = Convert.ToBase64String(ripemd.ComputeHash(files.SelectMany(f => ripemd.ComputeHash(f)).ToArray())),
+                    Signatures = Signatures(files.SelectMany(f => f).ToArray(), signer)
                 };
                 using (var archive = ZipFile.Open(path, ZipArchiveMode.Create))
                 {
@@ -152,17 +154,31 @@ namespace Brimerel.MIP.Tests
         }
 
         /// <summary>
-        /// A native export in the legacy form: GZip of the header length, the header and the content.
+        /// A native export in the legacy form: GZip of the header length, the header and the content;
+        /// a signer signs the content.
         /// </summary>
-        public static void NativeLegacy(string path, ExportContent content, int versionMajor = 1)
+        public static void NativeLegacy(string path, ExportContent content, int versionMajor = 1, User signer = null)
         {
-            var header = Xml(new ExportFileInfo { FileVersionMajor = versionMajor });
+            var xml = Xml(content);
+            var header = Xml(new ExportFileInfo { FileVersionMajor = versionMajor, Signatures = Signatures(xml, signer) });
             using (var gzip = new GZipStream(File.Create(path), CompressionLevel.Optimal))
             {
                 gzip.Write(BitConverter.GetBytes(header.Length));
                 gzip.Write(header);
-                gzip.Write(Xml(content));
+                gzip.Write(xml);
             }
+        }
+
+        private static List<ExportSignature> Signatures(byte[] content, User signer)
+        {
+            if (signer == null)
+            {
+                return null;
+            }
+
+            var dump = new DataDump { CompressedXml = content };
+            CryptoProvider.AddSignatures(dump, signer);
+            return new List<ExportSignature> { new ExportSignature { PublicKey = signer.PublicKey, Signature = dump.Signature } };
         }
 
         private static void Entry(ZipArchive archive, string name, byte[] bytes)

@@ -223,7 +223,7 @@ namespace Brimerel.MIP.Tests
         }
 
         [Fact]
-        public void DdeImportVerifiesAuditTrailsAndRefusesATamperedOne()
+        public void DdeImportVerifiesSignaturesAndAuditTrailsAndRefusesATamperedOne()
         {
             var store = new TestStore(ApplicationVersion.DDE);
             var exporter = TestStore.NewUser("exporter");
@@ -245,7 +245,7 @@ namespace Brimerel.MIP.Tests
                 CryptoProvider.AddSignatures(signature.DataDump, exporter);
                 content.SessionSignatures.Add(signature);
                 var path = ImportFiles.NewPath("export.skax");
-                ImportFiles.NativeCurrent(path, content);
+                ImportFiles.NativeCurrent(path, content, signer: exporter);
                 var items = service.GetImportItemsFromExportData(path).ToList();
                 Assert.True(items.Single().Validated);
                 if (tamper)
@@ -260,6 +260,16 @@ namespace Brimerel.MIP.Tests
                 Assert.Equal((AuditTrailActionType.Import, store.User.Id, "imported"), (session.AuditTrailSessions[1].ActionType, session.AuditTrailSessions[1].UserId, session.AuditTrailSessions[1].Comment));
                 Assert.NotNull(session.AuditTrailSessions[1].DataDump.Signature);
                 Assert.Equal(exporter.DomainName, Assert.Single(session.Signatures).UserDomainName);
+            }
+
+            // An export that carries no signature is not valid in DDE, in either form.
+            foreach (var signer in new[] { null, exporter })
+            {
+                var current = ImportFiles.NewPath("export.skax");
+                ImportFiles.NativeCurrent(current, Content(("Run", null)), signer: signer);
+                var legacy = ImportFiles.NewPath("legacy.skax");
+                ImportFiles.NativeLegacy(legacy, Content(("Run", null)), signer: signer);
+                Assert.All(new[] { current, legacy }, path => Assert.Equal(signer != null, service.GetImportItemsFromExportData(path).Single().Validated));
             }
         }
     }

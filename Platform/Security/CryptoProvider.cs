@@ -44,11 +44,11 @@ namespace Brimerel.MIP.Platform.Security
         }
 
         /// <summary>
-        /// True when every signature verifies the exported content.
+        /// True when the export is signed and every signature verifies the exported content.
         /// </summary>
         public static bool ValidateExportedSignatures(byte[] content, List<ExportSignature> signatures)
         {
-            return signatures.All(s => Verify(content, s.Signature, s.PublicKey));
+            return signatures != null && signatures.Count > 0 && signatures.All(s => Verify(content, s.Signature, s.PublicKey));
         }
 
         private static bool Verify(byte[] data, byte[] signature, string publicKey)
