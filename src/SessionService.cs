@@ -130,17 +130,16 @@ namespace Brimerel.MIP.Platform.ApplicationServices
         /// <inheritdoc />
         public bool TryLockSession(string path, string userSid)
         {
-            // Check and lock are two separate repository calls, so two callers may both see the
-            // session unlocked; userSid is not used here.
+            // userSid is not used here.
             if (GetLockStatus(path))
             {
                 // Already locked, including by this same caller, gives false with no change.
                 return false;
             }
 
-            // trying to lock the session was successful
-            Repository.Instance.LockSession(path);
-            return true;
+            // The repository checks and locks in one change, so of two callers at once only one
+            // gets true.
+            return Repository.Instance.LockSession(path);
         }
 
         /// <inheritdoc />

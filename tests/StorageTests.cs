@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Brimerel.MIP.Platform.ApplicationServices;
 using Brimerel.MIP.Platform.Domain;
 using Brimerel.MIP.Platform.Domain.FileSerialization;
@@ -39,6 +41,22 @@ namespace Brimerel.MIP.Tests
                 Assert.True(service.TryReleaseSession("/sessions/a.skax"));
                 Assert.False(service.TryReleaseSession("/sessions/a.skax"));
                 Assert.True(Repository.Instance.IsSessionLocked("/sessions/b.skax"));
+
+                // Of two callers locking the same file at once, one gets it.
+                using (var other = new SessionService(store.Log, store.Publisher, store.Authorization))
+                {
+                    for (var i = 0; i < 50; i++)
+                    {
+                        var path = "/sessions/shared" + i + ".skax";
+                        var start = new Barrier(2);
+                        var locks = new[] { service, other }.Select(s => Task.Run(() =>
+                        {
+                            start.SignalAndWait();
+                            return s.TryLockSession(path, store.User.Sid);
+                        })).ToArray();
+                        Assert.Equal(1, locks.Count(t => t.Result));
+                    }
+                }
             }
         }
 

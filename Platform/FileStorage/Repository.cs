@@ -329,9 +329,12 @@ namespace Brimerel.MIP.Platform.FileStorage
                                                               i.InstrumentType != null && i.InstrumentType.ProductId == productId));
         }
 
-        public void LockSession(string path)
+        /// <summary>
+        /// Locks the session file; false when it is locked already.
+        /// </summary>
+        public bool LockSession(string path)
         {
-            Change(d => AddOnce(d.SessionLocks, path));
+            return Change(d => AddOnce(d.SessionLocks, path));
         }
 
         public void UnlockSession(string path)
@@ -510,12 +513,15 @@ namespace Brimerel.MIP.Platform.FileStorage
             return value == null ? value : JsonSerializer.Deserialize<T>(JsonSerializer.Serialize(value));
         }
 
-        private static void AddOnce(List<string> list, string value)
+        private static bool AddOnce(List<string> list, string value)
         {
             if (!list.Contains(value))
             {
                 list.Add(value);
+                return true;
             }
+
+            return false;
         }
 
         private static UserDefaults DefaultsOf(StoreData data, string userSid)
