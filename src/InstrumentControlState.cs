@@ -26,11 +26,10 @@ namespace Brimerel.MIP.Platform.ApplicationServices
     private readonly BlockingCollection<Task<bool>> _actions;
 
     /// <summary>
-    /// Cancelled once, by DisposeEngine, which ends the worker loop for good. A later CreateEngine
-    /// starts a new worker with the same cancelled token, so it exits at once and queued actions
-    /// never run.
+    /// Cancelled by DisposeEngine, which ends the worker loop. A later CreateEngine gives its new
+    /// worker a new source, so actions queued after it run again.
     /// </summary>
-    private readonly CancellationTokenSource _cts;
+    private CancellationTokenSource _cts;
 
     private Task _executeTask;
 
@@ -134,7 +133,13 @@ namespace Brimerel.MIP.Platform.ApplicationServices
         }
 
         // Starts the worker only after the connection step, so actions queued during
-        // initialization wait until it has finished.
+        // initialization wait until it has finished. The worker keeps the token it starts with.
+        if (this._cts.IsCancellationRequested)
+        {
+          this._cts = new CancellationTokenSource();
+        }
+
+        var token = this._cts.Token;
         this._executeTask = Task.Factory.StartNew(() =>
             {
               try
@@ -143,7 +148,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                 // int.MaxValue milliseconds is about 24.8 days; the loop ends only when the token
                 // is cancelled, which surfaces as OperationCanceledException, or after that long
                 // with nothing queued.
-                while (this._actions.TryTake(out item, int.MaxValue, this._cts.Token))
+                while (this._actions.TryTake(out item, int.MaxValue, token))
                 {
                   item.Start();
                   // Waiting here keeps the queue strictly serial: the next action is not started
@@ -198,6 +203,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
           // The AutoResetEvent resets itself after releasing one waiter, so each handshake
           // releases exactly one initialization.
           this._trigger.Event.WaitOne();
+          rc = this._trigger.InitSuccess;
         }
 
         this.Initializing = false;
@@ -358,7 +364,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
       var action = new Task<bool>(() =>
       {
         // Disposing cancels the token, so the worker stops after this action and nothing queued
-        // later will run.
+        // later runs until CreateEngine starts a new worker.
         this.DisposeEngine(this.Engine);
         return true;
       });

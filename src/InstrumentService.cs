@@ -283,12 +283,11 @@ namespace Brimerel.MIP.Platform.ApplicationServices
 
             InstrumentControlState state = _instruments[serialNumber];
             var initialized = state.Initialize();
-            // The repository lock is taken only after a successful initialization; the method
-            // still returns true whenever the serial is registered.
+            // The repository lock is taken only after a successful initialization.
             if (initialized)
                 SendLockInstrument(serialNumber, state);
 
-            return true;
+            return initialized;
         }
 
         public void SetGenerateInstrumentCommunicationsLog(bool onOff)
@@ -891,9 +890,9 @@ namespace Brimerel.MIP.Platform.ApplicationServices
             if (string.IsNullOrEmpty(serial))
                 return;
             InstrumentControlState instrumentControlState;
-            if (_instruments.TryGetValue(serial, out instrumentControlState))
+            // Of two callers removing the same serial, only the one that takes the state detaches it.
+            if (_instruments.TryRemove(serial, out instrumentControlState))
             {
-                _instruments.TryRemove(serial, out instrumentControlState);
                 instrumentControlState.HandshakeDoneEvent -= InstControl_HandshakeDoneEvent;
                 instrumentControlState.InstrumentInfoUpdate -= InstControl_InstrumentInfoUpdate;
                 instrumentControlState.InstrumentError -= InstControl_InstrumentError;

@@ -17,9 +17,14 @@ namespace Brimerel.MIP.Stubs
         /// </summary>
         public bool FailHandshake { get; set; }
 
+        /// <summary>
+        /// When true, the instruments created from now on cannot open their connection.
+        /// </summary>
+        public bool RefuseConnection { get; set; }
+
         public IExecutionEngine Create(string product, string serialNumber, string commProtocol, bool generateCommunicationsLog)
         {
-            var engine = new SimulatedInstrument(product, serialNumber, commProtocol, generateCommunicationsLog) { FailHandshake = FailHandshake };
+            var engine = new SimulatedInstrument(product, serialNumber, commProtocol, generateCommunicationsLog) { FailHandshake = FailHandshake, Plugged = !RefuseConnection };
             _engines[serialNumber] = engine;
             return engine;
         }

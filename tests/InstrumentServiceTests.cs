@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading;
+using System.Threading.Tasks;
 using Brimerel.MIP.Platform.ApplicationServices;
 using Brimerel.MIP.Platform.Domain;
 using Brimerel.MIP.Platform.FileStorage;
@@ -167,6 +168,10 @@ namespace Brimerel.MIP.Tests
 
                 Assert.True(service.CloseConnection("SN1", true));
                 Assert.False(Repository.Instance.IsLockedInstrument("SN1"));
+                first.FailHandshake = true;
+                Assert.False(service.InitializeConnection("SN1"));
+                Assert.False(Repository.Instance.IsLockedInstrument("SN1"));
+                Assert.Equal(InstrumentState.HandshakeFailed, bench.StateOf("SN1"));
                 Assert.Null(service.GetExistingEngine("XX"));
                 Assert.False(service.ReleaseEngine("XX"));
                 Assert.False(service.HasEngine("XX"));
@@ -231,6 +236,22 @@ namespace Brimerel.MIP.Tests
                 Assert.True(errors[0].IsPopup);
                 Assert.Equal(InstrumentState.HandshakeFailed, bench.StateOf("F1"));
                 Assert.False(bench.Service.IsInstrumentInDB("F1"));
+            }
+        }
+
+        [Fact]
+        public void InstrumentWhoseConnectionFailedWorksOnceItIsSeenAgain()
+        {
+            using (var bench = new Bench())
+            {
+                bench.Creator.RefuseConnection = true;
+                bench.Poller.Plug("R1", Bench.Product);
+                Bench.Until(() => bench.Creator.GetEngine("R1")?.IsDisposed == true);
+
+                bench.Creator.RefuseConnection = false;
+                Bench.Until(() => bench.StateOf("R1") == InstrumentState.Initialized);
+                var shake = Task.Run(() => bench.Service.ExecuteInstrumentProcedure("R1", new SimulatedProcedure(InstrumentAsyncProcedures.Shake)));
+                Assert.True(shake.Wait(5000) && shake.Result);
             }
         }
 
