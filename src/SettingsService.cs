@@ -712,6 +712,12 @@ namespace Brimerel.MIP.Platform.ApplicationServices
 
 			Repository.Instance.RemoveCurve(id);
 
+		    EventPublisher.Publish(new CurvesUpdatedEvent
+		    {
+			    Sender = this,
+				Curve = curve
+		    });
+
 		    return true;
 
 	    }
