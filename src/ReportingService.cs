@@ -386,15 +386,15 @@ namespace Brimerel.MIP.Platform.ApplicationServices
 
             try
             {
-                using (var connection = new SQLiteConnection(string.Format("Data Source={0};Version=3;",path)))
+                using (var connection = new SQLiteConnection(string.Format(MSkyDBConnection.ConnectionString,path)))
                 {
                     connection.Open();
                     using (var table = new DataTable())
                     {
-                        using (SQLiteDataAdapter adapter = new SQLiteDataAdapter("select * from MeasurementParameters;", connection))
+                        using (SQLiteDataAdapter adapter = new SQLiteDataAdapter(MeasurementParameters.Sql, connection))
                         {
                             adapter.Fill(table);
-                            var measurementParameters = table.Rows[0][1].ToString();
+                            var measurementParameters = table.Rows[0][MeasurementParameters.Parameters].ToString();
 
                             if (!string.IsNullOrWhiteSpace(measurementParameters))
                             {
@@ -1431,7 +1431,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
             
             using (var sessionService = _serviceCreator.GetSessionService(pid))
             {
-                using (var connection = new SQLiteConnection(string.Format("Data Source={0};Version=3;", importFilePath)))
+                using (var connection = new SQLiteConnection(string.Format(MSkyDBConnection.ConnectionString, importFilePath)))
                 {
                     connection.Open();
                     session = ParseMuSkySession(user, pid, sessionService, connection);
@@ -1463,16 +1463,16 @@ namespace Brimerel.MIP.Platform.ApplicationServices
             session.State = SessionState.ReadOnly;
 
             var runLogTable = new DataTable();
-            SQLiteDataAdapter adapter = new SQLiteDataAdapter("select * from RunLog;", connection);
+            SQLiteDataAdapter adapter = new SQLiteDataAdapter(RunLogs.Sql, connection);
             adapter.Fill(runLogTable);
 
             uint plateCount = 0;
 
             foreach (DataRow dr in runLogTable.Rows)
             {
-                var time = DateTime.Parse(dr[3].ToString());
+                var time = DateTime.Parse(dr[RunLogs.TimeStamp].ToString());
 
-                switch (dr[1].ToString())
+                switch (dr[RunLogs.EventType].ToString())
                 {
                     // Error
                     case "0":
@@ -1506,7 +1506,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                         session.ExecutionLogs.Add(new ExecutionLog
                         {
                             Id = Guid.NewGuid(),
-                            Message = dr[2].ToString(),
+                            Message = dr[RunLogs.EventValue].ToString(),
                             EntryTime = time.AddMilliseconds(1),
                             MessageType = (int)SessionAuditTrailMessage.TEMPERATURE_READ
                         });
@@ -1514,7 +1514,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
 
                     // Plate Count
                     case "4":
-                        UInt32 plateCountTemp = uint.Parse(dr[2].ToString());
+                        UInt32 plateCountTemp = uint.Parse(dr[RunLogs.EventValue].ToString());
                         if (plateCountTemp <= plateCount)
                         {
                             break;
@@ -1559,9 +1559,9 @@ namespace Brimerel.MIP.Platform.ApplicationServices
             }
 
             var measurementTable = new DataTable();
-            adapter = new SQLiteDataAdapter("select * from MeasurementParameters;", connection);
+            adapter = new SQLiteDataAdapter(MeasurementParameters.Sql, connection);
             adapter.Fill(measurementTable);
-            var measurementParameters = measurementTable.Rows[0][1].ToString();
+            var measurementParameters = measurementTable.Rows[0][MeasurementParameters.Parameters].ToString();
 
             var ls = new List<int>();
             var measurementType = -1;
@@ -1867,17 +1867,17 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                 }
             }
             var measurementData = new DataTable();
-            adapter = new SQLiteDataAdapter("select * from Measurement;", connection);
+            adapter = new SQLiteDataAdapter(Measurement.Sql, connection);
             adapter.Fill(measurementData);
 
 
 
             foreach (DataRow row in measurementData.Rows)
             {
-                double value = Convert.ToDouble(row[4].ToString().Trim().Replace(',', '.'),
+                double value = Convert.ToDouble(row[Measurement.MeasurementValue].ToString().Trim().Replace(',', '.'),
                         CultureInfo.InvariantCulture);
-                var err = Convert.ToInt32(row[3].ToString());
-                var sat = row[2].ToString() != "0";
+                var iteration = Convert.ToInt32(row[Measurement.Iteration].ToString());
+                var sat = row[Measurement.IsSaturated].ToString() != "0";
 
                 // Multiskan Sky cuvette results.
                 if (cuvetteMeasurement)
@@ -1885,13 +1885,13 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                     // Cloning for each plate/column
                     for (var i = 0; i < plateCount; i++)
                     {
-                        if (i == Convert.ToInt32(row[7]))
+                        if (i == Convert.ToInt32(row[Measurement.WellCoordinateX]))
                         {
                             WellCoordinate wellToFindX = new WellCoordinate(0, 0);
                             Well wellToFind = session.PlateLayout.Plates[i].GetWell(wellToFindX);
 
-                            var excitation = Convert.ToInt32(row[6].ToString());
-                            var rmTime = Convert.ToInt32(row[1].ToString());
+                            var excitation = Convert.ToInt32(row[Measurement.Wavelength].ToString());
+                            var rmTime = Convert.ToInt32(row[Measurement.MeasurementTime].ToString());
 
                             if (measurementTypeStr != MuSkySpectra)
                             {
@@ -1903,7 +1903,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                                         {
                                             Id = Guid.NewGuid(),
                                             ResultIndex = resultIndex,
-                                            Iteration = err,
+                                            Iteration = iteration,
                                             ProtocolStep = protocols[j] as ProtocolStep,
                                             WellPointX = 0,
                                             WellPointY = 0,
@@ -1926,7 +1926,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                                 {
                                     Id = Guid.NewGuid(),
                                     ResultIndex = resultIndex,
-                                    Iteration = err,
+                                    Iteration = iteration,
                                     ProtocolStep = protocols[0] as ProtocolStep,
                                     WellPointX = 0,
                                     WellPointY = 0,
@@ -1946,13 +1946,13 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                 }
                 else
                 {
-                    var row1 = Convert.ToInt32(row[7].ToString());
-                    var col1 = Convert.ToInt32(row[8].ToString());
+                    var wellCoordinateX = Convert.ToInt32(row[Measurement.WellCoordinateX].ToString());
+                    var wellCoordinateY = Convert.ToInt32(row[Measurement.WellCoordinateY].ToString());
 
-                    WellCoordinate wellToFindX = new WellCoordinate(row1, col1);
+                    WellCoordinate wellToFindX = new WellCoordinate(wellCoordinateX, wellCoordinateY);
                     Well wellToFind = session.PlateLayout.Plates[0].GetWell(wellToFindX);
-                    var excitation = Convert.ToInt32(row[6].ToString());
-                    var rmTime = Convert.ToInt32(row[1].ToString());
+                    var excitation = Convert.ToInt32(row[Measurement.Wavelength].ToString());
+                    var rmTime = Convert.ToInt32(row[Measurement.MeasurementTime].ToString());
 
                     if (measurementTypeStr != MuSkySpectra)
                     {
@@ -1965,7 +1965,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                                 {
                                     Id = Guid.NewGuid(),
                                     ResultIndex = resultIndex,
-                                    Iteration = err,
+                                    Iteration = iteration,
                                     ProtocolStep = protocols[j] as ProtocolStep,
                                     WellPointX = 0,
                                     WellPointY = 0,
@@ -1988,7 +1988,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                         {
                             Id = Guid.NewGuid(),
                             ResultIndex = resultIndex,
-                            Iteration = err,
+                            Iteration = iteration,
                             ProtocolStep = protocols[0] as ProtocolStep,
                             WellPointX = 0,
                             WellPointY = 0,
