@@ -121,7 +121,6 @@ namespace Brimerel.MIP.Platform.ApplicationServices
 
         public bool SaveVerificationSession(Session session)
         {
-            var list = new List<Session> {session};
             return true;
         }
 
@@ -295,7 +294,6 @@ namespace Brimerel.MIP.Platform.ApplicationServices
         {
             using (StreamReader reader = new StreamReader(compressedStream))
             {
-                var muGoSessionExtension = ".PLA";
                 const int extensionRow = 3;
                 const int runNameRow = 6;
                 var line = reader.ReadLine();
@@ -311,7 +309,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                             return new Tuple<bool,string>(false,string.Empty);
                         }
 
-                        if (!splitValues[0].ToUpper().Contains(muGoSessionExtension))
+                        if (!splitValues[0].ToUpper().Contains(GoSessionExtension))
                         {
                             return new Tuple<bool,string>(false,string.Empty);
                         }
@@ -984,7 +982,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
 
                                 session.Protocol.AddStep(step);
 
-                                if (measurementType != MultiskanMeasurementType.Spectrum && measurementType != 0)
+                                if (measurementType != MultiskanMeasurementType.Spectrum && measurementType != MultiskanMeasurementType.Single)
                                 {
                                     if (measurementType != MultiskanMeasurementType.Multiple)
                                     {
@@ -1219,7 +1217,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                     for (int i = 1; i < arrText.Length; i++)
                     {
                         var row = int.Parse(arrText[i].Substring(1)) - 1;
-                        var col = (int) (arrText[i].ToCharArray()[0] - 'A');
+                        var col = arrText[i].ToCharArray()[0] - 'A';
                         headerArray[i - 1] = new Tuple<int,int>(row,col);
                     }
 
@@ -1347,7 +1345,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                             }
 
                             arrText = sLine.Trim().Split('\t');
-                            var row = (int) (arrText[0].ToCharArray()[0] - 'A');
+                            var row = arrText[0].ToCharArray()[0] - 'A';
 
                             for (int i = 1; i < arrText.Length; i++)
                             {
