@@ -569,19 +569,17 @@ namespace Brimerel.MIP.Platform.ApplicationServices
         /// <returns>Execution log</returns>
         private ExecutionLog MapToData(IRunLogData runLogData)
         {
-            var runLogId = Guid.NewGuid();
-
-            var execution = new ExecutionLog { Id = runLogId };
+            var execution = new ExecutionLog { Id = Guid.NewGuid() };
 
             execution.Session = SessionInExecution;
             execution.User = SessionInExecution.User;
 
             execution.EntryTime = runLogData.Time;
-            execution.Severity = (Int32)runLogData.Severity;
+            execution.Severity = runLogData.Severity;
             execution.MessageType = (Int32?)runLogData.Type;
             execution.IsControlStep = runLogData.IsControlStep;
             // An empty step id, or a step notification, leaves StepId unset on the log entry.
-            if (runLogData.StepId != new Guid() && runLogData.Type != MessageType.StepNotification)
+            if (runLogData.StepId != Guid.Empty && runLogData.Type != MessageType.StepNotification)
             {
                 execution.StepId = runLogData.StepId;
             }

@@ -50,7 +50,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
     public InstrumentControlState(IEngineCreator creator)
     {
       this._creator = creator;
-      this._trigger = new InstrumentControlState.InitializationTrigger();
+      this._trigger = new InitializationTrigger();
       this._actions = new BlockingCollection<Task<bool>>();
       this._cts = new CancellationTokenSource();
     }

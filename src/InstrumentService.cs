@@ -152,8 +152,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
         /// <returns></returns>
         public bool IsInstrumentInDB(string serialNumber)
         {
-            var result = Repository.Instance.InstrumentExists(serialNumber);
-            return result;
+            return Repository.Instance.InstrumentExists(serialNumber);
         }
 
         /// <summary>
@@ -175,8 +174,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
         /// <returns></returns>
         public Instrument GetInstrument(string serial)
         {
-            var inst = Repository.Instance.GetInstrument(serial, true);
-            return inst;
+            return Repository.Instance.GetInstrument(serial, true);
         }
 
         /// <summary>
@@ -832,11 +830,11 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                 {
                     // When no one subscribes to FirmwareUpdateRequired, execution simply falls to
                     // the end of the method; the return only skips nothing after it.
-                    var frweArgs = CreateNewFirmwareUpdateRequiredEventArgs(ictrl);
+                    var firmwareUpdateArgs = CreateNewFirmwareUpdateRequiredEventArgs(ictrl);
                     EventHandler<FirmwareUpdateRequiredEventArgs> handler = FirmwareUpdateRequired;
                     if (handler != null)
                     {
-                        handler(this, frweArgs);
+                        handler(this, firmwareUpdateArgs);
                         return;
                     }
                 }

@@ -46,7 +46,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
         {
             // Checks rights before anything is created, so a failed check leaves no partly built
             // session.
-            RightsAll(default(Activity));
+            RightsAll(Activity.CreateSession);
 
             var session = new Session
             {
@@ -63,9 +63,8 @@ namespace Brimerel.MIP.Platform.ApplicationServices
             // session then gets no instrument and no plate layout.
             if (InstrumentIdentification.GetProductId(product) != 0)
             {
-                Instrument instrument = null;
                 InstrumentType instrumentType = null;
-                instrument = Repository.Instance.GetUserDefaultInstrument(currentUser.Sid);
+                var instrument = Repository.Instance.GetUserDefaultInstrument(currentUser.Sid);
 
                 // The user's default instrument is used only when it matches the requested
                 // product's type; otherwise the family default is loaded.

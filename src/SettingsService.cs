@@ -201,8 +201,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
 		/// <param name="userSid">The SID of the user</param>
 		public UserSettings GetUserSettings(string userSid)
         {
-			var res = Repository.Instance.GetUserUISettings(userSid);
-            return res;
+			return Repository.Instance.GetUserUISettings(userSid);
         }
 
         /// <summary>
@@ -297,7 +296,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
 			}
 
 			var user = Authorization.GetCurrentUser();
-			TrackChanges(user, (UserGroup)null, userGroup, AuditTrailXmlDocument.RecordGroup.Group.ToString(), null);
+			TrackChanges(user, null, userGroup, AuditTrailXmlDocument.RecordGroup.Group.ToString(), null);
 			return true;
 		}
 
@@ -400,8 +399,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
 		/// <returns>User as received from db. Null if not found.</returns>
 		public User GetUserWithLoginInfo(UserLoginInfo uInfo)
         {
-			var user = Repository.Instance.GetUserWithLoginInfo(uInfo);
-            return user;
+			return Repository.Instance.GetUserWithLoginInfo(uInfo);
         }
 
 		/// <summary>
@@ -466,7 +464,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
 
 				if (result)
 				{
-					TrackChanges(user, (PlateTemplate) null, plateTemplate, AuditTrailXmlDocument.RecordGroup.Group.ToString(),  null);
+					TrackChanges(user, null, plateTemplate, AuditTrailXmlDocument.RecordGroup.Group.ToString(),  null);
 				}
 			}
 			else
@@ -596,7 +594,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
 
 			Repository.Instance.AddKFactor(kFactor);
 
-			TrackChanges(user, (KFactor) null, kFactor,
+			TrackChanges(user, null, kFactor,
 					AuditTrailXmlDocument.RecordGroup.Group.ToString(),
 					null);
 
@@ -681,7 +679,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
 			Repository.Instance.AddCurve(curve);
 			var newcurve = Repository.Instance.GetCurve(curve.Id);
 
-		    TrackChanges(user, (Curve)null, newcurve,
+		    TrackChanges(user, null, newcurve,
 				    AuditTrailXmlDocument.RecordGroup.Group.ToString(),
 				    newcurve.Description);
 
@@ -706,7 +704,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
 
 		    var curve = Repository.Instance.GetCurve(id);
 
-		    TrackChanges(user, curve, (Curve)null,
+		    TrackChanges(user, curve, null,
 				    AuditTrailXmlDocument.RecordGroup.UserInGroup.ToString(),
 				    null);
 
