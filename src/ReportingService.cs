@@ -1216,9 +1216,9 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                     var headerArray = new Tuple<int, int>[arrText.Length - 1];
                     for (int i = 1; i < arrText.Length; i++)
                     {
-                        var row = int.Parse(arrText[i].Substring(1)) - 1;
-                        var col = arrText[i].ToCharArray()[0] - 'A';
-                        headerArray[i - 1] = new Tuple<int,int>(row,col);
+                        var column = int.Parse(arrText[i].Substring(1)) - 1;
+                        var row = arrText[i].ToCharArray()[0] - 'A';
+                        headerArray[i - 1] = new Tuple<int,int>(column,row);
                     }
 
                     do
@@ -1254,8 +1254,8 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                                     CultureInfo.InvariantCulture);
                             }
 
-                            WellCoordinate wellToFindX = new WellCoordinate(headerArray[i - 1].Item1,headerArray[i - 1].Item2);
-                            Well wellToFind = session.PlateLayout.Plates[0].GetWell(wellToFindX);
+                            WellCoordinate wellToFindCoordinate = new WellCoordinate(headerArray[i - 1].Item1,headerArray[i - 1].Item2);
+                            Well wellToFind = session.PlateLayout.Plates[0].GetWell(wellToFindCoordinate);
 
                             var muGoResult = new Result
                             {
@@ -1363,8 +1363,8 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                                         CultureInfo.InvariantCulture));
                                 }
 
-                                WellCoordinate wellToFindX = new WellCoordinate(headerArray[i - 1],row);
-                                Well wellToFind = session.PlateLayout.Plates[0].GetWell(wellToFindX);
+                                WellCoordinate wellToFindCoordinate = new WellCoordinate(headerArray[i - 1],row);
+                                Well wellToFind = session.PlateLayout.Plates[0].GetWell(wellToFindCoordinate);
 
                                 var muGoResult = new Result
                                 {
@@ -1561,8 +1561,8 @@ namespace Brimerel.MIP.Platform.ApplicationServices
             adapter.Fill(measurementTable);
             var measurementParameters = measurementTable.Rows[0][MeasurementParameters.Parameters].ToString();
 
-            var ls = new List<int>();
-            var measurementType = -1;
+            var wavelengths = new List<int>();
+            var wavelengthStep = -1;
             string measurementTypeStr = null;
             var protocols = new List<Step>();
             TimeSpan? totalTime = null;
@@ -1735,9 +1735,9 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                                     break;
 
                                 case "WaveLengths":
-                                    foreach (XmlNode wls in child.ChildNodes)
+                                    foreach (XmlNode wavelengthNode in child.ChildNodes)
                                     {
-                                        ls.Add(int.Parse(wls.InnerText));
+                                        wavelengths.Add(int.Parse(wavelengthNode.InnerText));
                                     }
 
                                     break;
@@ -1776,7 +1776,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                                     break;
 
                                 case "WaveLengthStep":
-                                    measurementType = int.Parse(child.InnerText);
+                                    wavelengthStep = int.Parse(child.InnerText);
                                     break;
 
                                 case "Shake":
@@ -1793,18 +1793,18 @@ namespace Brimerel.MIP.Platform.ApplicationServices
 
                 
                 
-                if(!string.IsNullOrWhiteSpace(measurementTypeStr) && ls.Count() > 0)
+                if(!string.IsNullOrWhiteSpace(measurementTypeStr) && wavelengths.Count() > 0)
                 {
                     Step shakeStep = null;
-                    Step measShake;
+                    Step loopStep;
 
                     switch (measurementTypeStr)
                     {
                         case MuSkyEndpoint:
-                            for (int i = 0; i < ls.Count(); i++)
+                            for (int i = 0; i < wavelengths.Count(); i++)
                             {
                                 protocols.Add(sessionService.CreateMeasurementStep(MultiskanMeasurementType.Single));
-                                sessionService.AddWavelength(protocols[i], ls[i]);
+                                sessionService.AddWavelength(protocols[i], wavelengths[i]);
                                 sessionService.SetMeasurementMode(protocols[i], MultiskanMeasurementMode.Fast);
                             }
 
@@ -1828,34 +1828,34 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                             break;
                         case MuSkyKenetic:
                             protocols.Add(sessionService.CreateMeasurementStep(MultiskanMeasurementType.Single));
-                            if (ls.Count() > 0)
+                            if (wavelengths.Count() > 0)
                             {
-                                sessionService.AddWavelength(protocols[0], ls[0]);
+                                sessionService.AddWavelength(protocols[0], wavelengths[0]);
                             }
 
                             //Loop will always run the inner stepts before result steps where the results are saved.
-                            measShake =
+                            loopStep =
                                 sessionService.CreateLoopStep(shake, totalTime,
                                     kineticInterval);
                             sessionService.SetMeasurementMode(protocols[0], MultiskanMeasurementMode.Fast);
-                            protocols[0].Parent = measShake;
-                            session.Protocol.AddStep(measShake);
-                            session.Protocol.AddStep(protocols[0],measShake,null);
+                            protocols[0].Parent = loopStep;
+                            session.Protocol.AddStep(loopStep);
+                            session.Protocol.AddStep(protocols[0],loopStep,null);
                             
                             break;
                         case MuSkySpectra:
                             protocols.Add(sessionService.CreateMeasurementStep(MultiskanMeasurementType.Spectrum));
-                            if (ls.Count > 0)
+                            if (wavelengths.Count > 0)
                             {
-                                sessionService.AddStartWavelength(protocols[0],ls[0]);
+                                sessionService.AddStartWavelength(protocols[0],wavelengths[0]);
                             }
-                            if (ls.Count > 1)
+                            if (wavelengths.Count > 1)
                             {
-                                sessionService.AddEndWavelength(protocols[0],ls[1]);
+                                sessionService.AddEndWavelength(protocols[0],wavelengths[1]);
                             }
-                            if (measurementType > 0)
+                            if (wavelengthStep > 0)
                             {
-                                sessionService.AddStep(protocols[0],measurementType);
+                                sessionService.AddStep(protocols[0],wavelengthStep);
                             }
                             sessionService.SetMeasurementMode(protocols[0], MultiskanMeasurementMode.Fast);
                             session.Protocol.AddStep(protocols[0]);
@@ -1885,17 +1885,17 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                     {
                         if (i == Convert.ToInt32(row[Measurement.WellCoordinateX]))
                         {
-                            WellCoordinate wellToFindX = new WellCoordinate(0, 0);
-                            Well wellToFind = session.PlateLayout.Plates[i].GetWell(wellToFindX);
+                            WellCoordinate wellToFindCoordinate = new WellCoordinate(0, 0);
+                            Well wellToFind = session.PlateLayout.Plates[i].GetWell(wellToFindCoordinate);
 
                             var excitation = Convert.ToInt32(row[Measurement.Wavelength].ToString());
                             var rmTime = Convert.ToInt32(row[Measurement.MeasurementTime].ToString());
 
                             if (measurementTypeStr != MuSkySpectra)
                             {
-                                for (int j = 0; j < ls.Count(); j++)
+                                for (int j = 0; j < wavelengths.Count(); j++)
                                 {
-                                    if (excitation == ls[j])
+                                    if (excitation == wavelengths[j])
                                     {
                                         var cuvetResult = new Result
                                         {
@@ -1947,17 +1947,17 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                     var wellCoordinateX = Convert.ToInt32(row[Measurement.WellCoordinateX].ToString());
                     var wellCoordinateY = Convert.ToInt32(row[Measurement.WellCoordinateY].ToString());
 
-                    WellCoordinate wellToFindX = new WellCoordinate(wellCoordinateX, wellCoordinateY);
-                    Well wellToFind = session.PlateLayout.Plates[0].GetWell(wellToFindX);
+                    WellCoordinate wellToFindCoordinate = new WellCoordinate(wellCoordinateX, wellCoordinateY);
+                    Well wellToFind = session.PlateLayout.Plates[0].GetWell(wellToFindCoordinate);
                     var excitation = Convert.ToInt32(row[Measurement.Wavelength].ToString());
                     var rmTime = Convert.ToInt32(row[Measurement.MeasurementTime].ToString());
 
                     if (measurementTypeStr != MuSkySpectra)
                     {
 
-                        for (int j = 0; j < ls.Count(); j++)
+                        for (int j = 0; j < wavelengths.Count(); j++)
                         {
-                            if (excitation == ls[j])
+                            if (excitation == wavelengths[j])
                             {
                                 var muSkyResult = new Result
                                 {
