@@ -77,7 +77,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
 
             // Set once any record is written; it picks the closing mode and becomes the Success
             // flag of the result.
-            var settingsAdded = false;
+            var recordAdded = false;
 
             foreach (var record in records)
             {
@@ -92,7 +92,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                         {
                             ret.AddAuditTrailElement(login);
 
-                            settingsAdded = true;
+                            recordAdded = true;
                         }
 
                         break;
@@ -106,7 +106,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                         {
                             ret.AddAuditTrailElement(session);
 
-                            settingsAdded = true;
+                            recordAdded = true;
                         }
                         else
                         {
@@ -115,7 +115,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                             {
                                 ret.AddAuditTrailElement(settings);
 
-                                settingsAdded = true;
+                                recordAdded = true;
                             }
                         }
 
@@ -125,7 +125,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
 
             // An empty export, from an empty dictionary or all ids missing, ends with ForceClose
             // and Success false.
-            if (settingsAdded)
+            if (recordAdded)
             {
                 ret.Close();
             }
@@ -137,7 +137,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
             return new XmlRecordModel
             {
                 RecordStream = ret.XmlStream,
-                Success = settingsAdded
+                Success = recordAdded
             };
         }
     }

@@ -219,12 +219,12 @@ namespace Brimerel.MIP.Platform.ApplicationServices
 
             var ret = false;
 
-            var leavePlate = Repository.Instance.StoredApplicationSettings.CheckPlateBeforeExecution;
+            var checkPlate = Repository.Instance.StoredApplicationSettings.CheckPlateBeforeExecution;
 
             // Fetch runs only if PreCheck passes; both can add entries to the same information
             // list.
-            if (PreExecutionChecker.PreCheck(_engine, session, rules, leavePlate, out information)
-                && PreExecutionChecker.Fetch(_engine, session, rules, leavePlate, ref information))
+            if (PreExecutionChecker.PreCheck(_engine, session, rules, checkPlate, out information)
+                && PreExecutionChecker.Fetch(_engine, session, rules, checkPlate, ref information))
             {
                 var instrument = _engine.GetInstrument();
 
@@ -235,7 +235,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                     session.Instrument = Repository.Instance.GetInstrument(session.Instrument.SerialNumber, false);
                 }
 
-                PreExecutionChecker.Check(_engine, session, rules, leavePlate, ref information);
+                PreExecutionChecker.Check(_engine, session, rules, checkPlate, ref information);
 
                 // Any entry left in information counts as a failure, even if Check itself raised
                 // none.
@@ -244,7 +244,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
                 if (!ret)
                 {
                     // Undoes instrument state changed by Fetch when checks fail.
-                    PreExecutionChecker.RestoreAfterFailedCheck(_engine, session, rules, leavePlate);
+                    PreExecutionChecker.RestoreAfterFailedCheck(_engine, session, rules, checkPlate);
                 }
             }
 

@@ -290,9 +290,9 @@ namespace Brimerel.MIP.Platform.ApplicationServices
             return infoObject;
         }
 
-        private static Tuple<bool,string> GetMuGOSessionName (Stream compressedStream)
+        private static Tuple<bool,string> GetMuGOSessionName (Stream importStream)
         {
-            using (StreamReader reader = new StreamReader(compressedStream))
+            using (StreamReader reader = new StreamReader(importStream))
             {
                 const int extensionRow = 3;
                 const int runNameRow = 6;
@@ -783,7 +783,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
             return sessions;
         }
 
-        private Session GetMuGOSession(User user, Stream compressedStream)
+        private Session GetMuGOSession(User user, Stream importStream)
         {
             var standard96TestPlateTemplateId = new Guid("3ACBA95D-98CF-4BBD-BD07-911533130D00");
             var standard384TestPlateTemplateId = new Guid("2AF2FC4F-B0AA-4527-84D9-99E6D046AB88");
@@ -791,7 +791,7 @@ namespace Brimerel.MIP.Platform.ApplicationServices
             Session session;
             using (var sessionService = _serviceCreator.GetSessionService((short)ProductId.MultiskanGoHid))
             {
-                using (StreamReader reader = new StreamReader(compressedStream))
+                using (StreamReader reader = new StreamReader(importStream))
                 {
                     session = ParseMuGOSession(user, standard96TestPlateTemplateId,
                         standard384TestPlateTemplateId, sessionService, reader);
